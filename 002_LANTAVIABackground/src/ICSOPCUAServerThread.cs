@@ -523,11 +523,6 @@ namespace GenericParsing
     }
 }
 
-namespace ObvaVia
-{
-    public delegate bool ServerObjectPropertyChangedEventHandler(object sender, ServerObjectPropertyChangedEventArgs e);
-}
-
 namespace LANTAVIA.Logger
 {
     public enum EBackgroundErrorCodes
