@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 
-using RalbeMexClassLibrary;
+using LANTAVIADrvClassLibrary;
 
 namespace SOLNENIAClassLibrary
 {

@@ -1,4 +1,4 @@
-using RalbeMexClassLibrary;
+using LANTAVIADrvClassLibrary;
 
 namespace SOLNENIAClassLibrary
 {

@@ -9,7 +9,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using UnifiedAutomation.UaBase;
-using UnifiedAutomation.UaClient;
 using UnifiedAutomation.UaServer;
 using UnifiedAutomation.UaSchema;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GalvaVan.LANTAVIA_SRV_UA;
-using GalvaVan.LANTAVIA_OPCUA;
 
 namespace LANTAVIA.Background
 {

@@ -1,12 +1,10 @@
 using LANTAVIADrvClassLibrary;
-using LANTAVIASharedClassLibrary.Utils;
 using ServerService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using UnifiedAutomation.UaBase;
-using UnifiedAutomation.UaClient;
 using UnifiedAutomation.UaServer;
 using GalvaVan.LANTAVIA_SRV_UA;
 

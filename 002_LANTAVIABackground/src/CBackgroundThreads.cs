@@ -12,14 +12,10 @@ namespace LANTAVIA.Background {
   using LANTAVIA.LogMessageBuffer;
   using LANTAVIA.Logger;
   using LANTAVIADrvClassLibrary;
-  using ICSURLClassLibrary;
   using GalvaVan.LANTAVIA_SRV_UA;
-  using GalvaVan.LANTAVIA_SRV_UA.Configuration;
-  using NationalInstruments.Utility.PremBool;
   using ServerService;
   using UnifiedAutomation.UaBase;
   using UnifiedAutomation.UaServer;
-  using VariantExCOM;
 
   public partial class CBackgroundThreads {
     private readonly object m_agentThreadListLock = new object();
@@ -460,7 +456,7 @@ namespace LANTAVIA.Background {
                 // The list is cleared first so that a restart through this state does not keep
                 // node IDs from the previous build.
                 this.m_ServerNodeList.Clear();
-                if (this.AddServerNodes("SOLNENIA-Server", dynConfig, createFunctionals: true)) {
+                if (this.AddServerNodes("SOLNENIA-Server", dynConfig, addNodesToNodeManager: true)) {
 
                   serverThreadState = EServerThreadStates.NodeAddChannels;
                 } else {
@@ -472,7 +468,7 @@ namespace LANTAVIA.Background {
 
 
               case EServerThreadStates.NodeAddChannels:
-                if (this.AddChannelNodes(dynConfig, createFunctionals: true)) {
+                if (this.AddChannelNodes(dynConfig, addNodesToNodeManager: true)) {
                   serverThreadState = EServerThreadStates.CheckMessageQueue;
                 } else {
                   this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: Failed to add the channels to UA node manager!");

@@ -308,18 +308,20 @@ namespace LANTAVIA.Background
 
         /// <summary>
         /// Status and HasValue are set even when no monitored items exist. The DataValue sent
-        /// carries only a status and a server timestamp, with no value. One DataValue instance is
+        /// carries only a status and the two timestamps, with no value. One DataValue instance is
         /// shared by all callbacks. If one callback throws, the remaining items are not notified.
         /// </summary>
-        void WriteBadStatusToNodeManager(CHFBDrvProcessValue valueEntry, StatusCode valueStatusCode)
+        void WriteBadStatusToNodeManager(CHFBDrvProcessValue valueEntry, DateTime timestamp, StatusCode valueStatusCode)
         {
             valueEntry.Status = valueStatusCode;
             valueEntry.HasValue = true;
+            (valueEntry as CDrvProcessValueOfScalarType).Timestamp = timestamp;
             try
             {
                 if (valueEntry.MonitoredItems != null)
                 {
                     DataValue tempDataValue = new DataValue();
+                    tempDataValue.SourceTimestamp = timestamp;
                     tempDataValue.ServerTimestamp = DateTime.UtcNow;
                     tempDataValue.StatusCode = valueStatusCode;
                     foreach (CHFBDrvProcessMonitoredItem drvProcessMonitoredItem in valueEntry.MonitoredItems)
@@ -511,7 +513,7 @@ namespace LANTAVIA.Background
 
 namespace TelsaLin.EvleNix
 {
-    public delegate void DataVariableChanged(CDataVariableDataSource datasource);
+    public delegate void DataVariableChanged(GalvaVan.LANTAVIA_SRV_UA.CDrvPropertyValueOfScalarType datasource);
 }
 
 namespace GenericParsing
