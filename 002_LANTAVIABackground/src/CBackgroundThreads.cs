@@ -210,7 +210,7 @@ namespace LANTAVIA.Background {
       // dictionary for the drv objects and SOLNENIA properties and values of properties of variables
       this.m_DrvPropertiesDict = new Dictionary<string, CHFBDrvPropertyValue>();
 
-      this.m_GCHandleCookieTable = new CGCHandleCookieTable();
+      CHFBDrvProcessDataAddressInfo.GCHandleCookieTable = this.m_GCHandleCookieTable = new CGCHandleCookieTable();
 
       EMainOperations mainState = EMainOperations.serverStopped;
       EServerThreadStates serverThreadState = EServerThreadStates.CheckMessageQueue;
@@ -359,8 +359,8 @@ namespace LANTAVIA.Background {
                   // No message. Wait a little bit and give here a chance to check the CPU consumption on the server
                   // Otherwise this Thread would consume a 100%.
                   Thread.Sleep(15);
-                  // With an empty queue the idle path runs PollDrvProperties, then
-                  // PollDrvExceptions, then back to CheckMessageQueue. Driver polling therefore
+                  // With an empty queue the idle path runs PollDrvProperties, then PollDrvExceptions,
+                  // then UpdateClientLastContactTime, then back to CheckMessageQueue. Driver polling therefore
                   // only happens while no messages are waiting.
                   serverThreadState = EServerThreadStates.PollDrvProperties;
                 }
@@ -513,7 +513,7 @@ namespace LANTAVIA.Background {
                 // means demo mode with dateTime1 taken at connect time. They are passed by ref so
                 // the poll can change the license state.
                 this.PollExceptionsAtDrv(ref itmp, dateTime1);
-                serverThreadState = EServerThreadStates.CheckMessageQueue;
+                serverThreadState = EServerThreadStates.UpdateClientLastContactTime;
                 break;
 
               case EServerThreadStates.TerminateChannelThreads:

@@ -119,7 +119,7 @@ namespace GalvaVan.LANTAVIA_SRV_UA
         /// <summary>
         /// The one table that turns the cookies of the driver's exceptions back into GCHandles.
         /// </summary>
-        public static CGCHandleCookieTable GCHandleCookieTable { get; } = new CGCHandleCookieTable();
+        public static CGCHandleCookieTable GCHandleCookieTable { get; set; }
 
         public string NodeIdentifier { get; private set; }
         public string DrvObjectName { get; set; }

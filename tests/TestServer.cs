@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using GalvaVan.LANTAVIA_SRV_UA;
+using LANTAVIA.Background;
+using ServerService;
+using UnifiedAutomation.UaBase;
+using UnifiedAutomation.UaServer;
+using Xunit;
+using static LANTAVIA.Background.CBackgroundThreads;
+
+/// <summary>
+/// Starts the service as the program does, on a copy of the driver's sample configuration, and
+/// waits until the server thread has built the address space; Dispose stops it.
+/// </summary>
+internal sealed class TestServer : IDisposable
+{
+    public readonly CHFBOPCUAServerService Service = new CHFBOPCUAServerService();
+    public readonly List<string> Log = new List<string>();
+    public readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "SOLNENIADrv." + Guid.NewGuid().ToString("N") + ".ini");
+
+    public TestServer()
+    {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "SOLNENIADrv.ini"), ConfigFile);
+        SOLNENIADrv.CSOLNENIADrv.ConfigurationFile = ConfigFile;
+        var connected = new ManualResetEventSlim();
+        Service.NewLogViewerMessageEvent += (sender, e) =>
+        {
+            lock (Log) Log.Add(e.MessageType + ": " + e.Message);
+            if (e.Message.Contains("Driver Background Process connected!")) connected.Set();
+        };
+        Service.Start();
+        Assert.True(connected.Wait(TimeSpan.FromSeconds(60)), "driver not connected");
+        WaitForIdle();
+    }
+
+    public CICSServerManager Server => (CICSServerManager)ApplicationInstance.Default.Server;
+
+    public CBackgroundThreads Threads => Service.BackgroundThreads;
+
+    public NodeId Id(string identifier) => new NodeId(identifier, Server.InstanceNamespaceIndex);
+
+    public bool HasNode(string identifier) => Server.NodeManager.FindInMemoryNode(Id(identifier)) != null;
+
+    /// <summary>
+    /// Queues a message that the server thread ignores; once it is taken, the thread has finished
+    /// the steps before and is back at its message queue.
+    /// </summary>
+    public void WaitForIdle()
+    {
+        Threads.serverThreadMessageQueue.Add(new CThreadMessage(CThreadMessage.EMessageType.Request, CThreadMessage.EMessageID.none));
+        var waitEndTime = DateTime.Now.AddSeconds(60);
+        while (Threads.serverThreadMessageQueue.Count > 0 && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        Thread.Sleep(50);
+    }
+
+    /// <summary>
+    /// Sends a request to the server thread and waits for its response.
+    /// </summary>
+    public CThreadMessage Request(CThreadMessage request)
+    {
+        request.MsgSource = CThreadMessage.EMessageSrcDestThread.Foreground;
+        request.MsgDest = CThreadMessage.EMessageSrcDestThread.ServerThread;
+        request.ResponseQueue = new CThreadMessageQueue();
+        Threads.serverThreadMessageQueue.Add(request);
+        var waitEndTime = DateTime.Now.AddSeconds(60);
+        CThreadMessage response;
+        while ((response = request.ResponseQueue.Remove()) == null && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        Assert.NotNull(response);
+        return response;
+    }
+
+    /// <summary>
+    /// Rewrites the driver's configuration file: the device changes.
+    /// </summary>
+    public void EditConfig(string oldText, string newText)
+    {
+        var text = File.ReadAllText(ConfigFile);
+        Assert.Contains(oldText, text);
+        File.WriteAllText(ConfigFile, text.Replace(oldText, newText));
+    }
+
+    public void Dispose()
+    {
+        Service.Stop();
+        SOLNENIADrv.CSOLNENIADrv.ConfigurationFile = null;
+        File.Delete(ConfigFile);
+    }
+}
