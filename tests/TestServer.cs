@@ -20,18 +20,18 @@ internal sealed class TestServer : IDisposable
     public readonly List<string> Log = new List<string>();
     public readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "SOLNENIADrv." + Guid.NewGuid().ToString("N") + ".ini");
 
-    public TestServer()
+    public TestServer(bool driverConfigured = true)
     {
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "SOLNENIADrv.ini"), ConfigFile);
+        if (driverConfigured) File.Copy(Path.Combine(AppContext.BaseDirectory, "SOLNENIADrv.ini"), ConfigFile);
         SOLNENIADrv.CSOLNENIADrv.ConfigurationFile = ConfigFile;
         var connected = new ManualResetEventSlim();
         Service.NewLogViewerMessageEvent += (sender, e) =>
         {
             lock (Log) Log.Add(e.MessageType + ": " + e.Message);
-            if (e.Message.Contains("Driver Background Process connected!")) connected.Set();
+            if (e.Message.Contains("Driver Background Process connected!") || e.Message.Contains("Failed to connect to Driver")) connected.Set();
         };
         Service.Start();
-        Assert.True(connected.Wait(TimeSpan.FromSeconds(60)), "driver not connected");
+        Assert.True(connected.Wait(TimeSpan.FromSeconds(60)), "no driver connect");
         WaitForIdle();
     }
 

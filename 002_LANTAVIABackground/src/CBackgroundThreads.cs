@@ -513,7 +513,8 @@ namespace LANTAVIA.Background {
                 // means demo mode with dateTime1 taken at connect time. They are passed by ref so
                 // the poll can change the license state.
                 this.PollExceptionsAtDrv(ref itmp, dateTime1);
-                serverThreadState = EServerThreadStates.UpdateClientLastContactTime;
+                // The sessions exist only once the UA server has been built.
+                serverThreadState = m_server != null ? EServerThreadStates.UpdateClientLastContactTime : EServerThreadStates.CheckMessageQueue;
                 break;
 
               case EServerThreadStates.TerminateChannelThreads:
