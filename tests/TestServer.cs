@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using GalvaVan.LANTAVIA_SRV_UA;
 using LANTAVIA.Background;
@@ -52,7 +53,18 @@ internal sealed class TestServer : IDisposable
         Threads.serverThreadMessageQueue.Add(new CThreadMessage(CThreadMessage.EMessageType.Request, CThreadMessage.EMessageID.none));
         var waitEndTime = DateTime.Now.AddSeconds(60);
         while (Threads.serverThreadMessageQueue.Count > 0 && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        // The symbols of each data block are added by a task of their own.
+        while (!DataBlockSymbolsAdded() && DateTime.Now < waitEndTime) Thread.Sleep(10);
         Thread.Sleep(50);
+    }
+
+    private bool DataBlockSymbolsAdded()
+    {
+        lock (Log)
+        {
+            var blocks = Log.Where(line => line.EndsWith(": All nodes added")).Select(line => line.Substring(line.IndexOf("Data block") + 10).Replace(": All nodes added", "")).ToList();
+            return blocks.All(block => Log.Count(line => line.Contains("'" + block + "': ") && line.Contains(" symbols added!")) >= blocks.Count(x => x == block));
+        }
     }
 
     /// <summary>
