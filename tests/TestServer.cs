@@ -84,13 +84,15 @@ internal sealed class TestServer : IDisposable
     }
 
     /// <summary>
-    /// Rewrites the driver's configuration file: the device changes.
+    /// Rewrites the driver's configuration file: the device changes. The new file replaces the old
+    /// one at once, so the driver never reads a half-written file.
     /// </summary>
     public void EditConfig(string oldText, string newText)
     {
         var text = File.ReadAllText(ConfigFile);
         Assert.Contains(oldText, text);
-        File.WriteAllText(ConfigFile, text.Replace(oldText, newText));
+        File.WriteAllText(ConfigFile + ".new", text.Replace(oldText, newText));
+        File.Move(ConfigFile + ".new", ConfigFile, true);
     }
 
     public void Dispose()

@@ -13,6 +13,8 @@ namespace LANTAVIADrvClassLibrary
         /// Generic channel ways, device ways and SOLNENIA ways in one enum. Each SOLNENIA way shares
         /// its number with one generic channel way and one device way, so the node switches of
         /// the server build its channel and device (and, but for DEVICENET, data block) nodes.
+        /// CHFBDrv names all eight SOLNENIA ways in one switch, so they stay distinct, while the
+        /// data-block switch has seven labels (none for eSiemensISO): one way must fall out there.
         /// </summary>
         public enum ECommWay_t
         {

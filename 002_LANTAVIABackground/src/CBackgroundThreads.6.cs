@@ -100,9 +100,7 @@ namespace LANTAVIA.Background
                 var addressInfoNodeId = new NodeId(addressInfoNodeIDString, m_server.InstanceNamespaceIndex);
 
                 var dbArraySizeNodeIDString = nodeIdBase + "." + symbolName + ".AddressInfo.ArraySize";
-                // This adds the AddressInfo id a second time, not the ArraySize id built on the
-                // line above.
-                this.m_ServerNodeList.Add(addressInfoNodeIDString);
+                this.m_ServerNodeList.Add(dbArraySizeNodeIDString);
                 var dbArraySizeNodeId = new NodeId(dbArraySizeNodeIDString, m_server.InstanceNamespaceIndex);
 
                 var symbolInfo = addressInfoObject.SymbolInfo;
@@ -499,9 +497,9 @@ namespace LANTAVIA.Background
 
                 }
 
-                // Keeps only the "SOLNENIADrv" entry, which drops devices, data blocks and symbols
-                // along with the channels.
-                this.m_DrvObjectDict = (from X in this.m_DrvObjectDict where X.Key == "SOLNENIADrv" select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
+                // Keeps only the driver object's "SOLNENIA-Server" entry, which drops devices, data
+                // blocks and symbols along with the channels.
+                this.m_DrvObjectDict = (from X in this.m_DrvObjectDict where X.Key == "SOLNENIA-Server" select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
                 // Drops cached variables under channel ids so stale variables are not matched
                 // after the reload.
                 this.m_DrvVariablesDict = (from X in this.m_DrvVariablesDict where !X.Key.StartsWith("SOLNENIA-Server.Channels") select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
@@ -509,6 +507,9 @@ namespace LANTAVIA.Background
                 // Clients are notified once for all deleted channel nodes rather than once per
                 // node.
                 m_server.NodeManager.SendAddressSpaceChangedEvent(allPropertyNodeIDStringList, ModelChangeStructureVerbMask.NodeDeleted);
+
+                // The channels are added again as the driver has them now.
+                retVal = this.AddChannelNodes("SOLNENIA-Server", true);
             }
             catch (Exception ex)
             {
@@ -605,8 +606,14 @@ namespace LANTAVIA.Background
         private bool ReloadSingleSymbol(NodeId parentNodeId, NodeId symbolNodeId)
         {
 
-            // Always returns true without touching either node.
-            return true;
+            // The driver object whose node is the parent re-syncs the symbol node.
+            var tmpDrvObjectDict = m_DrvObjectDict.FirstOrDefault(X => parentNodeId.Equals(X.Value.Tag));
+            if (tmpDrvObjectDict.Value is CICSDrvObjectsWhSymbolList)
+            {
+                return this.UpdateSingleSymbolNodeOfDriverObject((CICSDrvObjectsWhSymbolList)tmpDrvObjectDict.Value, tmpDrvObjectDict.Key, parentNodeId, symbolNodeId);
+            }
+            parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: ReloadSingleSymbol: Driver object not in object dictionary!");
+            return false;
         }
 
         #endregion // UaNodes

@@ -319,6 +319,16 @@ namespace LANTAVIA.Background
         {
             bool rc = true;
 
+            // The address info bound to the Value node is refreshed in place, so its value and the
+            // subscriptions on it stay; then it is rebound as AddSingleFlatPhysicalSymbolNode does
+            // without adding nodes.
+            string symbolsFolderNodeIdIdentifier = symbolsFolderNodeId.Identifier.ToString();
+            var addressInfoObject = (m_server.NodeManager.FindInMemoryNode(new NodeId(symbolsFolderNodeIdIdentifier + "." + symbolName + ".Value", m_server.InstanceNamespaceIndex)) as VariableNode)?.UserData as GalvaVan.LANTAVIA_SRV_UA.CHFBDrvProcessDataAddressInfo;
+            if (addressInfoObject != null && FillAddressInfoObjectFromPhysicalSymbolObject(symbolName, symbolHandle, ref addressInfoObject))
+            {
+                rc = SetSingleFlatPhysicalSymbolNode(symbolsFolderNodeIdIdentifier, symbolsFolderNodeId, symbolName, addressInfoObject, false);
+            }
+
             return rc;
         }
         

@@ -262,9 +262,9 @@ namespace LANTAVIA.Background {
 
             try
             {
-                // A licenseInfo of -1 marks demo mode; the demo runs for 120 minutes from
-                // demoStartTime, checked once per call.
-                if ((licenseInfo == -1) && ((demoStartTime + new TimeSpan(0, 120, 0)) < DateTime.Now))
+                // A licenseInfo of -1 marks demo mode, -2 an expired demo; the demo runs for 120
+                // minutes from demoStartTime, checked once per call.
+                if ((licenseInfo < 0) && ((demoStartTime + new TimeSpan(0, 120, 0)) < DateTime.Now))
                 {
                     expireLicense = true;
                 }
@@ -598,8 +598,6 @@ namespace LANTAVIA.Background {
                             {
                                 licenseInfo = -2;
                                 parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.warning, "SOLNENIA UA Server Thread: No 'OPC UA' license found! Demo time expired!");
-                                // Has no body, so after expiry items keep their last published
-                                // value and status.
                                 SetAllMonitoredItemsToBadOutOfService();
                             }
                         }
@@ -684,6 +682,18 @@ namespace LANTAVIA.Background {
         //********************************************************************
         private void SetAllMonitoredItemsToBadOutOfService()
         {
+            // The process values are the UserData of their Value nodes, which are in the node list
+            foreach (string nodeIdString in m_ServerNodeList.Distinct())
+            {
+                CHFBDrvProcessValue entry = (m_server.NodeManager.FindInMemoryNode(new NodeId(nodeIdString, m_server.InstanceNamespaceIndex))?.UserData as CHFBDrvProcessDataAddressInfo)?.Value;
+                if ((entry != null) && (entry.MonitoredItems.Count() > 0))
+                {
+                    lock (entry.MonitoredItems)
+                    {
+                        WriteBadStatusToNodeManager(entry, DateTime.Now, StatusCodes.BadOutOfService);
+                    }
+                }
+            }
         }
 
         //********************************************************************

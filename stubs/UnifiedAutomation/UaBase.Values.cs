@@ -388,6 +388,7 @@ namespace UnifiedAutomation.UaBase
         public const uint BadServerHalted = 0x800E0000;
         public const uint BadCertificateInvalid = 0x80120000;
         public const uint BadSessionIdInvalid = 0x80250000;
+        public const uint BadWaitingForInitialData = 0x80320000;
         public const uint BadNodeIdUnknown = 0x80340000;
         public const uint BadAttributeIdInvalid = 0x80350000;
         public const uint BadNotReadable = 0x803A0000;

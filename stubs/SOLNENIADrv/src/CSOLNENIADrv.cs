@@ -72,12 +72,14 @@ namespace SOLNENIADrv
         }
 
         /// <summary>
-        /// Channels of the driver, devices of a channel, data blocks of a device.
+        /// Channels of the driver, devices of a channel, data blocks of a device, as the
+        /// configuration file has them now.
         /// </summary>
         public void GetChildObjects(int handle, ref object handles, ref object names)
         {
             lock (CSolneniaDevice.Sync)
             {
+                CSolneniaDevice.Refresh(false);
                 List<CDrvObject> children = Find(handle).Children;
                 handles = children.Select(x => (object)x.Handle).ToArray();
                 names = children.Select(x => (object)x.Name).ToArray();
@@ -112,12 +114,14 @@ namespace SOLNENIADrv
         }
 
         /// <summary>
-        /// Symbols of an object; all symbols are flat leaves, so only the top level has any.
+        /// Symbols of an object as the configuration file has them now; all symbols are flat
+        /// leaves, so only the top level has any.
         /// </summary>
         public void GetSymbols(int handle, string parentSymbol, bool leafs, ref object handles, ref object names)
         {
             lock (CSolneniaDevice.Sync)
             {
+                CSolneniaDevice.Refresh(false);
                 List<CDrvObject> symbols = string.IsNullOrEmpty(parentSymbol) ? Find(handle).Symbols : new List<CDrvObject>();
                 handles = symbols.Select(x => (object)(uint)x.Handle).ToArray();
                 names = symbols.Select(x => (object)x.Name).ToArray();

@@ -58,6 +58,8 @@ namespace SOLNENIADrv
         private static readonly Dictionary<string, int> s_handles = new Dictionary<string, int> { { string.Empty, 0 } };
         private static string s_file;
         private static string s_text;
+        // Objects whose symbol list changed, not yet reported
+        private static readonly List<string> s_changedObjects = new List<string>();
         #endregion
 
         #region Methods
@@ -77,9 +79,10 @@ namespace SOLNENIADrv
         }
 
         /// <summary>
-        /// Takes over a change of the configuration file.
+        /// Takes over a change of the configuration file. The objects whose symbol list changed are
+        /// reported with notify (the next fetch), never within a driver call that took the change over.
         /// </summary>
-        public static void Refresh()
+        public static void Refresh(bool notify)
         {
             List<string> changedObjects;
             lock (Sync)
@@ -91,13 +94,18 @@ namespace SOLNENIADrv
                 }
                 catch (IOException)
                 {
-                    return;
+                    text = null;
                 }
-                if (text == null || text == s_text)
+                if (text != null && text != s_text)
+                {
+                    s_changedObjects.AddRange(Apply(text).Except(s_changedObjects));
+                }
+                if (!notify)
                 {
                     return;
                 }
-                changedObjects = Apply(text);
+                changedObjects = new List<string>(s_changedObjects);
+                s_changedObjects.Clear();
             }
             Notify(changedObjects);
         }

@@ -48,7 +48,7 @@ namespace NIOWrapper
                 {
                     return;
                 }
-                CSolneniaDevice.Refresh();
+                CSolneniaDevice.Refresh(true);
                 lock (CSolneniaDevice.Sync)
                 {
                     while (numberOfEntries < maxEntries && numberOfEntries < entries.Length && CSolneniaDevice.ExceptionQueue.Count > 0)
@@ -77,8 +77,9 @@ namespace NIOWrapper
         }
 
         /// <summary>
-        /// Reads the current value of the symbol's address; result 0 and OPC DA quality good (0xC0)
-        /// when the device has the symbol, result 1 and quality bad (0) otherwise.
+        /// Reads the current value of the symbol's address; result 0 and the symbol's OPC DA quality
+        /// (its Quality setting, else good: 0xC0) when the device has the symbol, result 1 and
+        /// quality bad (0) otherwise.
         /// </summary>
         public static bool ReadValue(CICSDrvSymbol symbolInfo, out ushort result, out object value, out ushort quality, out CICSDrvSymbol updatedSymbol)
         {
@@ -86,9 +87,9 @@ namespace NIOWrapper
             lock (CSolneniaDevice.Sync)
             {
                 value = NIO.IsNioDllLoaded ? CSolneniaDevice.ReadValue(symbolInfo.FullAddress) : null;
+                quality = value == null ? (ushort)0 : ushort.Parse(CSolneniaDevice.SymbolsByAddress[symbolInfo.FullAddress].Config.GetValueOrDefault("Quality", "192"));
             }
             result = (ushort)(value == null ? 1 : 0);
-            quality = (ushort)(value == null ? 0 : 0xC0);
             return NIO.IsNioDllLoaded;
         }
     }
