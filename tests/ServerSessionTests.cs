@@ -151,7 +151,7 @@ public class ServerSessionTests : IDisposable
 
             GenericEvent first;
             lock (events) first = events.Single(X => (X.Get(X.ToPath(new QualifiedName("Message", ns))) as string) == id + "0");
-            Assert.Equal(new NodeId(1003, ns), first.EventType);
+            Assert.Equal(new NodeId(1003, ns), first.Get(first.ToPath(new QualifiedName("EventType"))));
             Assert.IsType<DateTime>(first.Get(first.ToPath(new QualifiedName("Time", ns))));
             Assert.Equal((ushort)ELOG_ENTRY_TYPES.warning, first.Get(first.ToPath(new QualifiedName("MessageType", ns))));
             Assert.Equal((ushort)EventSeverity.Medium, first.Get(first.ToPath(new QualifiedName("Severity"))));

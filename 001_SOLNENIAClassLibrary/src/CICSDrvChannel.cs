@@ -9,6 +9,7 @@ namespace LANTAVIADrvClassLibrary
     /// </summary>
     public class CICSDrvChannel : CICSDrvObjectsWhSymbolList
     {
+        #region Types
         /// <summary>
         /// Generic channel ways, device ways and SOLNENIA ways in one enum. Each SOLNENIA way shares
         /// its number with one generic channel way and one device way, so the node switches of
@@ -45,6 +46,7 @@ namespace LANTAVIADrvClassLibrary
             ECommWay_PROFIBUS_DP = 7,
             ECommWay_CCLINK_IE = 8
         }
+        #endregion
 
         #region Constructors
         public CICSDrvChannel(CICSDrv drv, int objectHandle)

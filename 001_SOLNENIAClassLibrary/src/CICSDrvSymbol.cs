@@ -4,7 +4,6 @@ namespace LANTAVIADrvClassLibrary
 {
     public enum ESymbolStruct
     {
-        FLAT = 0,
         HIERARCHICAL = 1
     }
 

@@ -58,14 +58,12 @@ namespace GalvaVan.LANTAVIA_SRV_UA
             DrvObjectName = driverObjectName;
             WrapperPropertyName = propertyName;
             DrvPropertyName = drvPropertyName;
-            BrowseName = browseName;
         }
 
         public CHFBDrvPropertyValue Value { get; private set; }
         public string DrvObjectName { get; private set; }
         public string WrapperPropertyName { get; private set; }
         public string DrvPropertyName { get; private set; }
-        public string BrowseName { get; private set; }
     }
     #endregion
 
@@ -113,7 +111,6 @@ namespace GalvaVan.LANTAVIA_SRV_UA
 
         public CHFBDrvProcessDataAddressInfo(string nodeIdentifier)
         {
-            NodeIdentifier = nodeIdentifier;
         }
 
         /// <summary>
@@ -121,7 +118,6 @@ namespace GalvaVan.LANTAVIA_SRV_UA
         /// </summary>
         public static CGCHandleCookieTable GCHandleCookieTable { get; set; }
 
-        public string NodeIdentifier { get; private set; }
         public string DrvObjectName { get; set; }
         public CICSDrvSymbol SymbolInfo { get; set; }
         public string MemAreaString { get; set; }

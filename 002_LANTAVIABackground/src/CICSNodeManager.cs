@@ -99,7 +99,7 @@ namespace GalvaVan.LANTAVIA_SRV_UA
         #region Live values
         /// <summary>
         /// Reads the value entry of an address info: its value, status and timestamp; BadWaitingForInitialData
-        /// while the driver has delivered neither a value nor a bad status yet
+        /// while the driver has not delivered a value or status yet
         /// </summary>
         protected override DataValue Read(RequestContext context, NodeAttributeHandle nodeHandle)
         {
@@ -108,12 +108,12 @@ namespace GalvaVan.LANTAVIA_SRV_UA
                 CDrvPropertyValueOfScalarType propertyValue = (nodeHandle.UserData as CHFBDrvPropertyAddressInfo)?.Value as CDrvPropertyValueOfScalarType;
                 if (propertyValue != null)
                 {
-                    return NewDataValue(propertyValue.Value, propertyValue.HasValue || propertyValue.Status.IsBad() ? propertyValue.Status : StatusCodes.BadWaitingForInitialData, propertyValue.Timestamp);
+                    return NewDataValue(propertyValue.Value, propertyValue.HasValue ? propertyValue.Status : StatusCodes.BadWaitingForInitialData, propertyValue.Timestamp);
                 }
                 CDrvProcessValueOfScalarType processValue = (nodeHandle.UserData as CHFBDrvProcessDataAddressInfo)?.Value as CDrvProcessValueOfScalarType;
                 if (processValue != null)
                 {
-                    return NewDataValue(processValue.Value, processValue.HasValue || processValue.Status.IsBad() ? processValue.Status : StatusCodes.BadWaitingForInitialData, processValue.Timestamp);
+                    return NewDataValue(processValue.Value, processValue.HasValue ? processValue.Status : StatusCodes.BadWaitingForInitialData, processValue.Timestamp);
                 }
             }
             return base.Read(context, nodeHandle);

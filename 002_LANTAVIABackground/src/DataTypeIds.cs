@@ -3,8 +3,7 @@ using UnifiedAutomation.UaBase;
 namespace GalvaVan.LANTAVIA_SRV_UA
 {
     /// <summary>
-    /// Structure type of the driver property values (data type LantaviaDrvPropValueDataType of the information model),
-    /// known to the server's message context
+    /// Structure type of the driver property values, known to the server's message context
     /// </summary>
     public class LantaviaDrvPropValueDataType
     {

@@ -62,18 +62,16 @@ namespace LANTAVIA.Logger
 namespace LANTAVIA.LogMessageBuffer
 {
     /// <summary>
-    /// One log viewer message as kept in the server thread's ring buffer: the reported event with its text and type.
+    /// One log viewer message as kept in the server thread's ring buffer: its text and type.
     /// </summary>
     public class CLogMessageBufferElement
     {
         public CLogMessageBufferElement(GenericEvent logEvent, string message, ushort messageType)
         {
-            LogEvent = logEvent;
             Message = message;
             MessageType = messageType;
         }
 
-        public GenericEvent LogEvent { get; private set; }
         public string Message { get; private set; }
         public ushort MessageType { get; private set; }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using LANTAVIA.Background;
 using UnifiedAutomation.UaBase;
 using static LANTAVIA.Background.CBackgroundThreads;
 using static LANTAVIA.Background.CBackgroundThreads.CThreadMessage;

@@ -13,8 +13,6 @@ namespace UnifiedAutomation.UaBase
         public const uint UInt16 = 5;
         public const uint Int32 = 6;
         public const uint UInt32 = 7;
-        public const uint Int64 = 8;
-        public const uint UInt64 = 9;
         public const uint Float = 10;
         public const uint Double = 11;
         public const uint String = 12;
@@ -24,14 +22,11 @@ namespace UnifiedAutomation.UaBase
     public static class DataTypeIds
     {
         public static readonly NodeId Boolean = new NodeId(DataTypes.Boolean, 0);
-        public static readonly NodeId SByte = new NodeId(DataTypes.SByte, 0);
         public static readonly NodeId Byte = new NodeId(DataTypes.Byte, 0);
         public static readonly NodeId Int16 = new NodeId(DataTypes.Int16, 0);
         public static readonly NodeId UInt16 = new NodeId(DataTypes.UInt16, 0);
         public static readonly NodeId Int32 = new NodeId(DataTypes.Int32, 0);
         public static readonly NodeId UInt32 = new NodeId(DataTypes.UInt32, 0);
-        public static readonly NodeId Int64 = new NodeId(DataTypes.Int64, 0);
-        public static readonly NodeId UInt64 = new NodeId(DataTypes.UInt64, 0);
         public static readonly NodeId Float = new NodeId(DataTypes.Float, 0);
         public static readonly NodeId Double = new NodeId(DataTypes.Double, 0);
         public static readonly NodeId String = new NodeId(DataTypes.String, 0);
@@ -40,9 +35,7 @@ namespace UnifiedAutomation.UaBase
 
     public static class ObjectIds
     {
-        public static readonly NodeId RootFolder = new NodeId(84u, 0);
         public static readonly NodeId ObjectsFolder = new NodeId(85u, 0);
-        public static readonly NodeId TypesFolder = new NodeId(86u, 0);
         public static readonly NodeId Server = new NodeId(2253u, 0);
     }
 
@@ -59,7 +52,6 @@ namespace UnifiedAutomation.UaBase
     public static class ReferenceTypeIds
     {
         public static readonly NodeId Organizes = new NodeId(35u, 0);
-        public static readonly NodeId HasEventSource = new NodeId(36u, 0);
         public static readonly NodeId HasProperty = new NodeId(46u, 0);
         public static readonly NodeId HasComponent = new NodeId(47u, 0);
         public static readonly NodeId HasNotifier = new NodeId(48u, 0);
@@ -75,34 +67,21 @@ namespace UnifiedAutomation.UaBase
     public static class Attributes
     {
         public const uint NodeId = 1;
-        public const uint NodeClass = 2;
-        public const uint BrowseName = 3;
-        public const uint DisplayName = 4;
         public const uint Value = 13;
-        public const uint DataType = 14;
-        public const uint ValueRank = 15;
-        public const uint ArrayDimensions = 16;
-        public const uint AccessLevel = 17;
     }
 
     public static class AccessLevels
     {
-        public const byte None = 0;
         public const byte CurrentRead = 1;
-        public const byte CurrentWrite = 2;
-        public const byte CurrentReadOrWrite = 3;
     }
 
     public enum NodeClass
     {
-        Unspecified = 0,
         Object = 1,
         Variable = 2,
         Method = 4,
         ObjectType = 8,
         VariableType = 16,
-        ReferenceType = 32,
-        DataType = 64,
-        View = 128
+        DataType = 64
     }
 }

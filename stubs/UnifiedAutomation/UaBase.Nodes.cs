@@ -95,7 +95,6 @@ namespace UnifiedAutomation.UaBase
         /// </summary>
         public System.DateTime Timestamp { get; private set; }
         public NodeId DataType { get; set; }
-        public int ValueRank { get; set; } = ValueRanks.Scalar;
         public List<uint> ArrayDimensions { get; } = new List<uint>();
         public byte AccessLevel { get; set; } = AccessLevels.CurrentRead;
     }
@@ -126,11 +125,7 @@ namespace UnifiedAutomation.UaBase
 
     public enum ModelChangeStructureVerbMask
     {
-        NodeAdded = 1,
-        NodeDeleted = 2,
-        ReferenceAdded = 4,
-        ReferenceDeleted = 8,
-        DataTypeChanged = 16
+        NodeDeleted = 2
     }
 
     /// <summary>
@@ -141,7 +136,6 @@ namespace UnifiedAutomation.UaBase
         Low = 100,
         MediumLow = 300,
         Medium = 500,
-        MediumHigh = 700,
         High = 900
     }
 }

@@ -33,7 +33,6 @@ namespace UnifiedAutomation.UaBase
     /// </summary>
     public enum MessageSecurityMode
     {
-        Invalid = 0,
         None = 1,
         Sign = 2,
         SignAndEncrypt = 3
@@ -58,9 +57,6 @@ namespace UnifiedAutomation.UaBase
     public static class SecurityProfiles
     {
         public const string None = "http://opcfoundation.org/UA/SecurityPolicy#None";
-        public const string Basic256Sha256 = "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256";
-        public const string Aes128_Sha256_RsaOaep = "http://opcfoundation.org/UA/SecurityPolicy#Aes128_Sha256_RsaOaep";
-        public const string Aes256_Sha256_RsaPss = "http://opcfoundation.org/UA/SecurityPolicy#Aes256_Sha256_RsaPss";
 
         /// <summary>
         /// The policy name after the '#' of its URI.

@@ -99,8 +99,6 @@ namespace UnifiedAutomation.UaBase
             NamespaceUri = namespaceUri;
         }
 
-        public object Identifier { get { return m_nodeId.Identifier; } }
-        public ushort NamespaceIndex { get { return m_nodeId.NamespaceIndex; } }
         public string NamespaceUri { get; }
 
         /// <summary>
@@ -172,17 +170,12 @@ namespace UnifiedAutomation.UaBase
     /// </summary>
     public class NamespaceTable
     {
-        public const string OpcUaNamespaceUri = "http://opcfoundation.org/UA/";
+        private const string OpcUaNamespaceUri = "http://opcfoundation.org/UA/";
         private readonly List<string> m_uris = new List<string>();
 
         public NamespaceTable()
         {
             m_uris.Add(OpcUaNamespaceUri);
-        }
-
-        public int Count
-        {
-            get { lock (m_uris) return m_uris.Count; }
         }
 
         /// <summary>
@@ -256,17 +249,10 @@ namespace UnifiedAutomation.UaBase
     public class LocalizedText
     {
         public LocalizedText(string text)
-            : this(null, text)
         {
-        }
-
-        public LocalizedText(string locale, string text)
-        {
-            Locale = locale;
             Text = text;
         }
 
-        public string Locale { get; }
         public string Text { get; }
 
         public static implicit operator LocalizedText(string text)
@@ -277,12 +263,12 @@ namespace UnifiedAutomation.UaBase
         public override bool Equals(object obj)
         {
             LocalizedText other = obj as LocalizedText;
-            return !ReferenceEquals(other, null) && other.Text == Text && other.Locale == Locale;
+            return !ReferenceEquals(other, null) && other.Text == Text;
         }
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(Locale, Text);
+            return Text?.GetHashCode() ?? 0;
         }
 
         public static bool operator ==(LocalizedText a, LocalizedText b)
@@ -315,19 +301,7 @@ namespace UnifiedAutomation.UaBase
             m_code = code;
         }
 
-        public uint Code { get { return m_code; } }
-
         public static StatusCode Good { get { return new StatusCode(StatusCodes.Good); } }
-
-        public bool IsGood()
-        {
-            return (m_code & 0xC0000000) == 0;
-        }
-
-        public bool IsUncertain()
-        {
-            return (m_code & 0xC0000000) == 0x40000000;
-        }
 
         public bool IsBad()
         {
@@ -384,7 +358,6 @@ namespace UnifiedAutomation.UaBase
         public const uint Good = 0x00000000;
         public const uint Uncertain = 0x40000000;
         public const uint Bad = 0x80000000;
-        public const uint BadUnexpectedError = 0x80010000;
         public const uint BadServerHalted = 0x800E0000;
         public const uint BadCertificateInvalid = 0x80120000;
         public const uint BadSessionIdInvalid = 0x80250000;
@@ -457,27 +430,12 @@ namespace UnifiedAutomation.UaBase
         Float = 10,
         Double = 11,
         String = 12,
-        DateTime = 13,
-        Guid = 14,
-        ByteString = 15,
-        XmlElement = 16,
-        NodeId = 17,
-        ExpandedNodeId = 18,
-        StatusCode = 19,
-        QualifiedName = 20,
-        LocalizedText = 21,
-        ExtensionObject = 22,
-        DataValue = 23,
-        Variant = 24,
-        DiagnosticInfo = 25
+        Variant = 24
     }
 
     public static class ValueRanks
     {
-        public const int ScalarOrOneDimension = -3;
-        public const int Any = -2;
         public const int Scalar = -1;
-        public const int OneOrMoreDimensions = 0;
         public const int OneDimension = 1;
     }
 
@@ -516,7 +474,6 @@ namespace UnifiedAutomation.UaBase
                 case BuiltInType.Float: return typeof(float);
                 case BuiltInType.Double: return typeof(double);
                 case BuiltInType.String: return typeof(string);
-                case BuiltInType.DateTime: return typeof(DateTime);
                 default: return null;
             }
         }
@@ -566,7 +523,6 @@ namespace UnifiedAutomation.UaBase
             public static readonly TypeInfo UInt64 = new TypeInfo(BuiltInType.UInt64, ValueRanks.OneDimension);
             public static readonly TypeInfo Float = new TypeInfo(BuiltInType.Float, ValueRanks.OneDimension);
             public static readonly TypeInfo Double = new TypeInfo(BuiltInType.Double, ValueRanks.OneDimension);
-            public static readonly TypeInfo String = new TypeInfo(BuiltInType.String, ValueRanks.OneDimension);
         }
     }
 
@@ -706,11 +662,6 @@ namespace UnifiedAutomation.UaBase
         {
         }
 
-        public DataValue(Variant value)
-        {
-            WrappedValue = value;
-        }
-
         public DataValue(Variant value, StatusCode statusCode, DateTime sourceTimestamp, DateTime serverTimestamp)
         {
             WrappedValue = value;
@@ -720,7 +671,6 @@ namespace UnifiedAutomation.UaBase
         }
 
         public Variant WrappedValue { get; set; }
-        public object Value { get { return WrappedValue.Value; } }
         public StatusCode StatusCode { get; set; }
         public DateTime SourceTimestamp { get; set; }
         public DateTime ServerTimestamp { get; set; }

@@ -33,9 +33,7 @@ namespace UnifiedAutomation.UaServer
         public QualifiedName BrowseName { get; set; }
         public NodeId TypeDefinitionId { get; set; }
         public NodeId DataType { get; set; }
-        public int ValueRank { get; set; } = ValueRanks.Scalar;
         public byte AccessLevel { get; set; } = AccessLevels.CurrentRead;
-        public Variant Value { get; set; }
     }
 
     public class NodeAttributeHandle
@@ -81,16 +79,11 @@ namespace UnifiedAutomation.UaServer
             {
                 server.NamespaceUris.GetIndexOrAppend(uri);
             }
-            server.NodeManagers.Add(this);
         }
 
         public ServerManager Server { get; }
 
         public virtual void Startup()
-        {
-        }
-
-        public virtual void Shutdown()
         {
         }
 
@@ -146,9 +139,7 @@ namespace UnifiedAutomation.UaServer
                     BrowseName = settings.BrowseName,
                     TypeDefinitionId = typeId,
                     DataType = settings.DataType ?? DataTypeIds.BaseDataType,
-                    ValueRank = settings.ValueRank,
-                    AccessLevel = settings.AccessLevel,
-                    Value = settings.Value
+                    AccessLevel = settings.AccessLevel
                 };
                 NodeId referenceTypeId = settings.ReferenceTypeId ?? (typeId == VariableTypeIds.PropertyType ? ReferenceTypeIds.HasProperty : ReferenceTypeIds.HasComponent);
                 Server.AddNode(node, parent, referenceTypeId, this);
@@ -268,7 +259,7 @@ namespace UnifiedAutomation.UaServer
             VariableNode variable = source as VariableNode;
             if (variable != null)
             {
-                VariableNode variableCopy = new VariableNode { DataType = variable.DataType, ValueRank = variable.ValueRank, AccessLevel = variable.AccessLevel, Value = variable.Value };
+                VariableNode variableCopy = new VariableNode { DataType = variable.DataType, AccessLevel = variable.AccessLevel, Value = variable.Value };
                 variableCopy.ArrayDimensions.AddRange(variable.ArrayDimensions);
                 copy = variableCopy;
             }
@@ -345,9 +336,8 @@ namespace UnifiedAutomation.UaServer
         #region Information model import
         /// <summary>
         /// Loads an information model file (a subset of the NodeSet2 format: NamespaceUris,
-        /// UAObjectType, UAVariableType, UADataType, UAReferenceType, UAObject, UAVariable,
-        /// UAMethod with NodeId, BrowseName, ParentNodeId, ReferenceType, TypeDefinition,
-        /// SuperType, DataType, ValueRank, AccessLevel, DisplayName and Value).
+        /// UAObjectType, UADataType, UAObject, UAVariable, UAMethod with NodeId, BrowseName,
+        /// ParentNodeId, TypeDefinition, SuperType and DataType).
         /// </summary>
         public void ImportUaNodeset(string path)
         {
@@ -369,8 +359,6 @@ namespace UnifiedAutomation.UaServer
                         continue;
                     node.NodeId = ParseImportedNodeId((string)element.Attribute("NodeId"), namespaceMap);
                     node.BrowseName = ParseImportedBrowseName((string)element.Attribute("BrowseName"), namespaceMap);
-                    string displayName = element.Elements().Where(X => X.Name.LocalName == "DisplayName").Select(X => X.Value).FirstOrDefault();
-                    node.DisplayName = new LocalizedText(displayName ?? node.BrowseName.Name);
                     Server.AddNode(node, null, null, this);
                     imported.Add(new KeyValuePair<Node, XElement>(node, element));
                 }
@@ -381,7 +369,7 @@ namespace UnifiedAutomation.UaServer
                     TypeNode type = entry.Key as TypeNode;
                     if (type != null)
                     {
-                        type.SuperTypeId = ParseImportedNodeId((string)element.Attribute("SuperType"), namespaceMap) ?? DefaultSuperType(type.NodeClass);
+                        type.SuperTypeId = ParseImportedNodeId((string)element.Attribute("SuperType"), namespaceMap);
                         continue;
                     }
                     InstanceNode instance = (InstanceNode)entry.Key;
@@ -393,9 +381,7 @@ namespace UnifiedAutomation.UaServer
                     Node parent = Server.FindNode(parentId);
                     if (parent == null)
                         throw new StatusException(StatusCodes.BadParentNodeIdInvalid, $"Parent {parentId} of {instance.NodeId} does not exist.");
-                    NodeId referenceTypeId = ParseReferenceType((string)element.Attribute("ReferenceType"), namespaceMap)
-                        ?? (instance.TypeDefinitionId == VariableTypeIds.PropertyType ? ReferenceTypeIds.HasProperty : ReferenceTypeIds.HasComponent);
-                    Server.AddReference(parent, referenceTypeId, instance);
+                    Server.AddReference(parent, ReferenceTypeIds.HasComponent, instance);
                     instance.Parent = parent;
                 }
             }
@@ -406,37 +392,17 @@ namespace UnifiedAutomation.UaServer
             switch (element.Name.LocalName)
             {
                 case "UAObjectType": return new TypeNode { NodeClass = NodeClass.ObjectType };
-                case "UAVariableType": return new TypeNode { NodeClass = NodeClass.VariableType };
                 case "UADataType": return new TypeNode { NodeClass = NodeClass.DataType };
-                case "UAReferenceType": return new TypeNode { NodeClass = NodeClass.ReferenceType };
                 case "UAObject": return new ObjectNode { NodeClass = NodeClass.Object };
                 case "UAMethod": return new MethodNode { NodeClass = NodeClass.Method };
                 case "UAVariable":
-                    VariableNode variable = new VariableNode
+                    return new VariableNode
                     {
                         NodeClass = NodeClass.Variable,
-                        DataType = ParseImportedDataType((string)element.Attribute("DataType"), namespaceMap) ?? DataTypeIds.BaseDataType,
-                        ValueRank = ((int?)element.Attribute("ValueRank")) ?? ValueRanks.Scalar,
-                        AccessLevel = (byte)(((int?)element.Attribute("AccessLevel")) ?? AccessLevels.CurrentRead)
+                        DataType = ParseImportedNodeId((string)element.Attribute("DataType"), namespaceMap) ?? DataTypeIds.BaseDataType
                     };
-                    XElement value = element.Elements().Where(X => X.Name.LocalName == "Value").Elements().FirstOrDefault();
-                    BuiltInType valueType;
-                    if (value != null && Enum.TryParse(value.Name.LocalName, out valueType) && TypeInfo.GetSystemType(valueType) != null)
-                        variable.Value = new Variant(value.Value, new TypeInfo(valueType, ValueRanks.Scalar));
-                    return variable;
                 default:
                     return null;
-            }
-        }
-
-        private static NodeId DefaultSuperType(NodeClass nodeClass)
-        {
-            switch (nodeClass)
-            {
-                case NodeClass.ObjectType: return ObjectTypeIds.BaseObjectType;
-                case NodeClass.VariableType: return VariableTypeIds.BaseDataVariableType;
-                case NodeClass.DataType: return DataTypeIds.BaseDataType;
-                default: return null;
             }
         }
 
@@ -451,27 +417,6 @@ namespace UnifiedAutomation.UaServer
             if (nodeId.NamespaceIndex >= namespaceMap.Length)
                 throw new FormatException($"Namespace index of '{text}' is not in the file's NamespaceUris.");
             return ExpandedNodeId.WithNamespace(nodeId, namespaceMap[nodeId.NamespaceIndex]);
-        }
-
-        private static NodeId ParseImportedDataType(string text, ushort[] namespaceMap)
-        {
-            BuiltInType builtInType;
-            if (!string.IsNullOrEmpty(text) && !text.Contains("=") && Enum.TryParse(text, out builtInType))
-                return TypeUtils.GetDataTypeId(new TypeInfo(builtInType, ValueRanks.Scalar));
-            return ParseImportedNodeId(text, namespaceMap);
-        }
-
-        private static NodeId ParseReferenceType(string text, ushort[] namespaceMap)
-        {
-            switch (text)
-            {
-                case null:
-                case "": return null;
-                case "Organizes": return ReferenceTypeIds.Organizes;
-                case "HasComponent": return ReferenceTypeIds.HasComponent;
-                case "HasProperty": return ReferenceTypeIds.HasProperty;
-                default: return ParseImportedNodeId(text, namespaceMap);
-            }
         }
 
         private static QualifiedName ParseImportedBrowseName(string text, ushort[] namespaceMap)

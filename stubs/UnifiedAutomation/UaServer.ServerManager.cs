@@ -24,11 +24,10 @@ namespace UnifiedAutomation.UaServer
         public ServerManager()
         {
             NamespaceUris = new NamespaceTable();
-            DefaultRequestContext = new RequestContext(this, null);
+            DefaultRequestContext = new RequestContext(this);
             FilterManager = new FilterManager();
             SessionManager = new SessionManager(this);
             MessageContext = new ServiceMessageContext();
-            NodeManagers = new List<BaseNodeManager>();
             CreateStandardNodes();
         }
 
@@ -47,9 +46,7 @@ namespace UnifiedAutomation.UaServer
             AddStandardType(VariableTypeIds.BaseDataVariableType, "BaseDataVariableType", NodeClass.VariableType, VariableTypeIds.BaseVariableType);
             AddStandardType(VariableTypeIds.PropertyType, "PropertyType", NodeClass.VariableType, VariableTypeIds.BaseVariableType);
 
-            Node root = AddNode(new ObjectNode { NodeId = ObjectIds.RootFolder, BrowseName = new QualifiedName("Root"), NodeClass = NodeClass.Object, TypeDefinitionId = ObjectTypeIds.FolderType }, null, null, null);
-            Node objects = AddNode(new ObjectNode { NodeId = ObjectIds.ObjectsFolder, BrowseName = new QualifiedName("Objects"), NodeClass = NodeClass.Object, TypeDefinitionId = ObjectTypeIds.FolderType }, root, ReferenceTypeIds.Organizes, null);
-            AddNode(new ObjectNode { NodeId = ObjectIds.TypesFolder, BrowseName = new QualifiedName("Types"), NodeClass = NodeClass.Object, TypeDefinitionId = ObjectTypeIds.FolderType }, root, ReferenceTypeIds.Organizes, null);
+            Node objects = AddNode(new ObjectNode { NodeId = ObjectIds.ObjectsFolder, BrowseName = new QualifiedName("Objects"), NodeClass = NodeClass.Object, TypeDefinitionId = ObjectTypeIds.FolderType }, null, null, null);
             AddNode(new ObjectNode { NodeId = ObjectIds.Server, BrowseName = new QualifiedName("Server"), NodeClass = NodeClass.Object, TypeDefinitionId = ObjectTypeIds.ServerType }, objects, ReferenceTypeIds.Organizes, null);
         }
 
@@ -65,7 +62,6 @@ namespace UnifiedAutomation.UaServer
         public FilterManager FilterManager { get; }
         public SessionManager SessionManager { get; }
         public ServiceMessageContext MessageContext { get; }
-        public IList<BaseNodeManager> NodeManagers { get; }
 
         /// <summary>
         /// The application that started this server (null before Start).
@@ -210,7 +206,7 @@ namespace UnifiedAutomation.UaServer
                         continue;
                     foreach (ReferenceNode reference in node.m_references)
                     {
-                        if (reference.IsInverse && (reference.ReferenceTypeId == ReferenceTypeIds.HasNotifier || reference.ReferenceTypeId == ReferenceTypeIds.HasEventSource))
+                        if (reference.IsInverse && reference.ReferenceTypeId == ReferenceTypeIds.HasNotifier)
                             pending.Enqueue(reference.Target);
                     }
                 }
@@ -278,9 +274,8 @@ namespace UnifiedAutomation.UaServer
             if (status.IsBad())
                 return new DataValue { StatusCode = status, ServerTimestamp = DateTime.UtcNow };
             session.Touch();
-            RequestContext context = new RequestContext(this, session);
             BaseNodeManager owner = handle.Node.m_owner;
-            return (owner != null) ? owner.CallRead(context, handle) : BaseNodeManager.ReadValue(handle);
+            return (owner != null) ? owner.CallRead(DefaultRequestContext, handle) : BaseNodeManager.ReadValue(handle);
         }
 
         /// <summary>
@@ -295,9 +290,8 @@ namespace UnifiedAutomation.UaServer
                 throw new StatusException(status);
             session.Touch();
             MonitoredItemHandle item = new MonitoredItemHandle(session, handle);
-            RequestContext context = new RequestContext(this, session);
             BaseNodeManager owner = handle.Node.m_owner;
-            status = (owner != null) ? owner.CallStartDataChangeMonitoring(context, item, callback) : BaseNodeManager.StartDefaultMonitoring(item, callback);
+            status = (owner != null) ? owner.CallStartDataChangeMonitoring(DefaultRequestContext, item, callback) : BaseNodeManager.StartDefaultMonitoring(item, callback);
             if (status.IsBad())
                 throw new StatusException(status);
             lock (m_monitoredItems)
@@ -316,7 +310,7 @@ namespace UnifiedAutomation.UaServer
             }
             BaseNodeManager owner = itemHandle.NodeHandle.Node.m_owner;
             if (owner != null)
-                owner.CallStopDataChangeMonitoring(new RequestContext(this, itemHandle.Session), itemHandle);
+                owner.CallStopDataChangeMonitoring(DefaultRequestContext, itemHandle);
         }
 
         private StatusCode GetValueHandle(Session session, NodeId nodeId, out NodeAttributeHandle handle)
@@ -337,9 +331,9 @@ namespace UnifiedAutomation.UaServer
         #region Host side: events
         /// <summary>
         /// Subscribes to the events reported for the Server object; the filter (if any) must be
-        /// valid. Returns the subscription to pass to UnsubscribeEvents.
+        /// valid.
         /// </summary>
-        public object SubscribeEvents(Session session, EventFilter filter, Action<GenericEvent> callback)
+        public void SubscribeEvents(Session session, EventFilter filter, Action<GenericEvent> callback)
         {
             CheckSession(session);
             if (callback == null)
@@ -347,31 +341,20 @@ namespace UnifiedAutomation.UaServer
             if (filter != null)
             {
                 EventFilterResult result;
-                StatusCode status = FilterManager.ValidateFilter(new RequestContext(this, session), filter, out result);
+                StatusCode status = FilterManager.ValidateFilter(DefaultRequestContext, filter, out result);
                 if (status.IsBad())
                     throw new StatusException(status);
             }
             session.Touch();
-            EventSubscription subscription = new EventSubscription { Session = session, Filter = filter, Callback = callback };
             lock (m_eventSubscriptions)
             {
-                m_eventSubscriptions.Add(subscription);
-            }
-            return subscription;
-        }
-
-        public void UnsubscribeEvents(object subscription)
-        {
-            lock (m_eventSubscriptions)
-            {
-                m_eventSubscriptions.Remove(subscription as EventSubscription);
+                m_eventSubscriptions.Add(new EventSubscription { Session = session, Callback = callback });
             }
         }
 
         private class EventSubscription
         {
             public Session Session;
-            public EventFilter Filter;
             public Action<GenericEvent> Callback;
         }
         #endregion
@@ -380,18 +363,12 @@ namespace UnifiedAutomation.UaServer
     #region Request context, filters, message context
     public class RequestContext
     {
-        internal RequestContext(ServerManager server, Session session)
+        internal RequestContext(ServerManager server)
         {
             NamespaceUris = server.NamespaceUris;
-            Session = session;
         }
 
         public NamespaceTable NamespaceUris { get; }
-
-        /// <summary>
-        /// The client's session (null for the server's own requests).
-        /// </summary>
-        public Session Session { get; }
     }
 
     /// <summary>
@@ -500,11 +477,8 @@ namespace UnifiedAutomation.UaServer
 
         public GenericEvent(FilterManager filterManager)
         {
-            FilterManager = filterManager;
         }
 
-        public FilterManager FilterManager { get; }
-        public NodeId EventType { get { return Get(ToPath(new QualifiedName("EventType"))) as NodeId; } }
         public NodeId SourceNode { get { return Get(ToPath(new QualifiedName("SourceNode"))) as NodeId; } }
 
         /// <summary>

@@ -205,7 +205,8 @@ namespace SOLNENIADrv
                     bool symbol = drvObject.Kind == "Symbol";
                     properties["Name"] = symbol ? drvObject.Owner.Name + "." + drvObject.Name : drvObject.Name;
                     properties["DrvObjectID"] = (uint)drvObject.Handle;
-                    foreach (KeyValuePair<string, string> setting in drvObject.Config.Where(x => x.Key != "Value"))
+                    // The licence comes from the License group alone: no setting of the file reaches it
+                    foreach (KeyValuePair<string, string> setting in drvObject.Config.Where(x => x.Key != "Value" && !x.Key.StartsWith("License")))
                     {
                         properties[setting.Key] = CSolneniaDevice.ToTyped(setting.Value);
                     }
