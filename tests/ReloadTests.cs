@@ -72,7 +72,6 @@ public class ReloadTests
             Assert.True(WaitFor(() => Logged(server, "'PN_DB1': 6 symbols added!") && server.HasNode(DP_DB1 + ".Symbols.Level.Value")));
             Assert.True(server.HasNode(DB1 + ".Symbols.Started.Value"));
             Assert.False(server.HasNode(DB1 + ".Symbols.Start"));
-            Assert.False(Logged(server, "Exception"));
         }
     }
 

@@ -72,7 +72,9 @@ namespace SOLNENIADrv
             List<string> changedObjects;
             lock (Sync)
             {
+                // Changes of an earlier file that are not reported yet are superseded by this one
                 s_file = file;
+                s_changedObjects.Clear();
                 changedObjects = Apply(text);
             }
             Notify(changedObjects);
