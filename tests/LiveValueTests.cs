@@ -35,29 +35,15 @@ public class LiveValueTests
         /// </summary>
         public DataValue WaitFor(Func<DataValue, bool> match)
         {
-            var waitEndTime = DateTime.Now.AddSeconds(20);
-            while (DateTime.Now < waitEndTime)
-            {
-                lock (Values)
-                {
-                    var value = Values.LastOrDefault(match);
-                    if (value != null) return value;
-                }
-                Thread.Sleep(10);
-            }
+            DataValue value = null;
+            if (TestServer.WaitFor(() => { lock (Values) return (value = Values.LastOrDefault(match)) != null; })) return value;
             lock (Values) Assert.Fail("no matching value; got: " + string.Join(", ", Values.Select(X => X.StatusCode + " " + X.WrappedValue)));
             return null;
         }
     }
 
-    /// <summary>
-    /// Opens a client session once the data block's symbols (added by a task of their own) are configured.
-    /// </summary>
     private static Session OpenSession(TestServer server)
     {
-        var waitEndTime = DateTime.Now.AddSeconds(20);
-        Func<bool> symbolsAdded = () => { lock (server.Log) return server.Log.Any(X => X.Contains("'PN_DB1': 5 symbols added!")); };
-        while (!symbolsAdded() && DateTime.Now < waitEndTime) Thread.Sleep(10);
         var session = server.Server.CreateSession("client");
         server.Server.ActivateSession(session, null);
         return session;

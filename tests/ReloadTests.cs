@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using LANTAVIA.Logger;
 using Xunit;
@@ -15,24 +14,6 @@ public class ReloadTests
     private const string DP_DB1 = "SOLNENIA-Server.Channels.DP_Channel.Devices.DP_Device.DataBlocks.DP_DB1";
     private const string FMS_DB1 = "SOLNENIA-Server.Channels.FMS_Channel.Devices.DP_Device.DataBlocks.DP_DB1";
 
-    private static bool WaitFor(Func<bool> condition)
-    {
-        var waitEndTime = DateTime.Now.AddSeconds(30);
-        while (!condition() && DateTime.Now < waitEndTime) Thread.Sleep(10);
-        return condition();
-    }
-
-    /// <summary>
-    /// A started server whose data blocks have their symbol nodes (each data block adds them in a
-    /// task of its own).
-    /// </summary>
-    private static TestServer StartServer()
-    {
-        var server = new TestServer();
-        Assert.True(WaitFor(() => server.HasNode(DB1 + ".Symbols.Positions.Value") && server.HasNode(DP_DB1 + ".Symbols.Temperatures.Value")));
-        return server;
-    }
-
     /// <summary>
     /// The device changes while the server thread logs the line, so between a request's arrival
     /// and its work (or the next queued request) comes no poll of the driver and no change event.
@@ -47,11 +28,6 @@ public class ReloadTests
         };
     }
 
-    private static bool Logged(TestServer server, string text)
-    {
-        lock (server.Log) return server.Log.Any(line => line.Contains(text));
-    }
-
     private static object Read(TestServer server, string identifier)
     {
         var session = server.Server.CreateSession("ReloadTests");
@@ -62,14 +38,14 @@ public class ReloadTests
     [Fact]
     public void Reload_RebuildsTheAddressSpaceFromTheDevice()
     {
-        using (var server = StartServer())
+        using (var server = new TestServer())
         {
             EditConfigOnLogLine(server, "Reload command received", "[Symbol Start]", "[Symbol Stop]\nFullAddress=Inp:1:0.1:sysByteBin1\n[Symbol Started]");
 
             var response = server.Request(new CServerThreadMessage(EMessageType.Request, EMessageID.serverReload));
 
             Assert.Equal(EBackgroundErrorCodes.ERR_OK, response.BG_ErrorCode);
-            Assert.True(WaitFor(() => Logged(server, "'PN_DB1': 6 symbols added!") && server.HasNode(DP_DB1 + ".Symbols.Level.Value")));
+            Assert.True(TestServer.WaitFor(() => server.Logged("'PN_DB1': 6 symbols added!") && server.HasNode(DP_DB1 + ".Symbols.Level.Value")));
             Assert.True(server.HasNode(DB1 + ".Symbols.Started.Value"));
             Assert.False(server.HasNode(DB1 + ".Symbols.Start"));
         }
@@ -78,12 +54,12 @@ public class ReloadTests
     [Fact]
     public void ConfigLoad_OnlyWhenStopped_RebuildsTheChannels()
     {
-        using (var server = StartServer())
+        using (var server = new TestServer())
         {
             server.EditConfig("[Channel DP_Channel]", "[Channel FMS_Channel]");
             server.Threads.serverThreadMessageQueue.Add(new CServerThreadMessage(EMessageType.Request, EMessageID.configLoad) { configFile = server.ConfigFile });
             server.WaitForIdle();
-            Assert.True(Logged(server, "error: SOLNENIA UA Server Thread: Configuration load request not allowed while server is running"));
+            Assert.True(server.Logged("error: SOLNENIA UA Server Thread: Configuration load request not allowed while server is running"));
             Assert.True(server.HasNode("SOLNENIA-Server.Channels.DP_Channel"));
 
             server.Threads.serverThreadMessageQueue.Add(new CServerThreadMessage(EMessageType.Request, EMessageID.serverStop));
@@ -91,14 +67,14 @@ public class ReloadTests
             server.WaitForIdle();
 
             Assert.False(server.HasNode("SOLNENIA-Server.Channels.DP_Channel"));
-            Assert.True(WaitFor(() => server.HasNode(FMS_DB1 + ".Symbols.Level.Value") && server.HasNode(DB1 + ".Symbols.Speed.Value")));
+            Assert.True(TestServer.WaitFor(() => server.HasNode(FMS_DB1 + ".Symbols.Level.Value") && server.HasNode(DB1 + ".Symbols.Speed.Value")));
         }
     }
 
     [Fact]
     public void ReloadChannels_RebuildsTheChannels_DriverPropertiesKeepUpdating()
     {
-        using (var server = StartServer())
+        using (var server = new TestServer())
         {
             var session = server.Server.CreateSession("ReloadTests");
             server.Server.ActivateSession(session, null);
@@ -110,20 +86,20 @@ public class ReloadTests
 
             Assert.False(server.HasNode("SOLNENIA-Server.Channels.DP_Channel"));
             Assert.True(server.HasNode("SOLNENIA-Server.Channels.FMS_Channel.Devices.DP_Device"));
-            Assert.True(WaitFor(() => server.HasNode(FMS_DB1 + ".Symbols.Level.Value") && server.HasNode(DB1 + ".Symbols.Speed.Value")));
+            Assert.True(TestServer.WaitFor(() => server.HasNode(FMS_DB1 + ".Symbols.Level.Value") && server.HasNode(DB1 + ".Symbols.Speed.Value")));
             int updatesBefore = updates;
-            Assert.True(WaitFor(() => updates > updatesBefore + 2));
+            Assert.True(TestServer.WaitFor(() => updates > updatesBefore + 2));
         }
     }
 
     [Fact]
     public void SymbolReloads_AddRefreshAndDeleteSymbolNodes()
     {
-        using (var server = StartServer())
+        using (var server = new TestServer())
         {
             // the driver's change event
             server.EditConfig("[Symbol Start]", "[Symbol Started]");
-            Assert.True(WaitFor(() => server.HasNode(DB1 + ".Symbols.Started.Value") && !server.HasNode(DB1 + ".Symbols.Start")));
+            Assert.True(TestServer.WaitFor(() => server.HasNode(DB1 + ".Symbols.Started.Value") && !server.HasNode(DB1 + ".Symbols.Start")));
 
             // symbols NODEID: the refreshed symbol keeps its live value
             server.EditConfig("EGUMax=100", "EGUMax=200");
@@ -133,7 +109,7 @@ public class ReloadTests
             server.Server.ActivateSession(session, null);
             object speed = null;
             server.Server.CreateMonitoredItem(session, server.Id(DB1 + ".Symbols.Speed.Value"), (s, item, value, doNotBlock) => speed = value.WrappedValue.Value);
-            Assert.True(WaitFor(() => Equals(speed, 1234u)));
+            Assert.True(TestServer.WaitFor(() => Equals(speed, 1234u)));
 
             // symbol PARENTID SYMBOLID
             var symbolReload = new CServerThreadMessageSymbolReload(EMessageType.Request, EMessageID.reloadSingleSymbol) { ParentNodeId = server.Id(DB1), SymbolNodeId = server.Id(DB1 + ".Symbols.Speed") };
@@ -145,9 +121,9 @@ public class ReloadTests
             symbolReload.ResponseQueue = new CThreadMessageQueue();
             EditConfigOnLogLine(server, "Stop command received", "[Symbol Speed]", "[Symbol Speed2]", symbolReload);
             server.Threads.serverThreadMessageQueue.Add(new CServerThreadMessage(EMessageType.Request, EMessageID.serverStop));
-            Assert.True(WaitFor(() => symbolReload.ResponseQueue.Count > 0));
+            Assert.True(TestServer.WaitFor(() => symbolReload.ResponseQueue.Count > 0));
             Assert.False(server.HasNode(DB1 + ".Symbols.Speed"));
-            Assert.False(Logged(server, "Exception"));
+            Assert.False(server.Logged("Exception"));
         }
     }
 }

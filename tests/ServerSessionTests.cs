@@ -43,14 +43,8 @@ public class ServerSessionTests : IDisposable
     /// </summary>
     private void WaitForLine(string text)
     {
-        var waitEndTime = DateTime.Now.AddSeconds(15);
-        string console;
-        do
-        {
-            Thread.Sleep(10);
-            lock (m_syncConsole) console = m_console.ToString();
-        }
-        while (!console.Contains(text) && DateTime.Now < waitEndTime);
+        string console = null;
+        TestServer.WaitFor(() => { lock (m_syncConsole) console = m_console.ToString(); return console.Contains(text); });
         Assert.Contains(text, console);
     }
 

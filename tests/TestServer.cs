@@ -51,11 +51,25 @@ internal sealed class TestServer : IDisposable
     public void WaitForIdle()
     {
         Threads.serverThreadMessageQueue.Add(new CThreadMessage(CThreadMessage.EMessageType.Request, CThreadMessage.EMessageID.none));
-        var waitEndTime = DateTime.Now.AddSeconds(60);
-        while (Threads.serverThreadMessageQueue.Count > 0 && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        WaitFor(() => Threads.serverThreadMessageQueue.Count == 0);
         // The symbols of each data block are added by a task of their own.
-        while (!DataBlockSymbolsAdded() && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        WaitFor(DataBlockSymbolsAdded);
         Thread.Sleep(50);
+    }
+
+    /// <summary>
+    /// Waits (at most a minute) until the condition holds; returns whether it does.
+    /// </summary>
+    public static bool WaitFor(Func<bool> condition)
+    {
+        var waitEndTime = DateTime.Now.AddSeconds(60);
+        while (!condition() && DateTime.Now < waitEndTime) Thread.Sleep(10);
+        return condition();
+    }
+
+    public bool Logged(string text)
+    {
+        lock (Log) return Log.Any(line => line.Contains(text));
     }
 
     private bool DataBlockSymbolsAdded()
@@ -76,10 +90,8 @@ internal sealed class TestServer : IDisposable
         request.MsgDest = CThreadMessage.EMessageSrcDestThread.ServerThread;
         request.ResponseQueue = new CThreadMessageQueue();
         Threads.serverThreadMessageQueue.Add(request);
-        var waitEndTime = DateTime.Now.AddSeconds(60);
-        CThreadMessage response;
-        while ((response = request.ResponseQueue.Remove()) == null && DateTime.Now < waitEndTime) Thread.Sleep(10);
-        Assert.NotNull(response);
+        CThreadMessage response = null;
+        Assert.True(WaitFor(() => (response ??= request.ResponseQueue.Remove()) != null), "no response");
         return response;
     }
 
