@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Formats.Asn1;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -98,13 +97,13 @@ namespace GalvaVan.LANTAVIA_SRV_UA
                 return EServerStatusCode.StsBadCertificateInvalid;
             }
 
-            List<string> dnsNames = new List<string>();
-            List<string> uris = new List<string>();
-            ReadSubjectAltNames(certificate, dnsNames, uris);
+            X509Extension subjectAltNames = certificate.Extensions[SubjectAltNameOid];
+            string dnsName = subjectAltNames == null ? null : new X509SubjectAlternativeNameExtension(subjectAltNames.RawData).EnumerateDnsNames().FirstOrDefault();
+            string applicationUri = new CertificateInfo(certificate).ApplicationUri;
 
             string commonName = certificate.GetNameInfo(X509NameType.SimpleName, false) ?? string.Empty;
             int atIndex = commonName.IndexOf('@');
-            string certificateHostName = dnsNames.FirstOrDefault() ?? (atIndex >= 0 ? commonName.Substring(atIndex + 1) : null);
+            string certificateHostName = dnsName ?? (atIndex >= 0 ? commonName.Substring(atIndex + 1) : null);
             hostName = certificateHostName;
 
             DateTime now = DateTime.Now;
@@ -123,7 +122,7 @@ namespace GalvaVan.LANTAVIA_SRV_UA
                 certificateValidationResults = ECertificateValidationResults.HostNameInvalid;
                 statusCode = BadCertificateHostNameInvalid;
             }
-            else if (checkApplicationUri && !uris.Any(X => IsApplicationUriOfHost(X, certificateHostName)))
+            else if (checkApplicationUri && !IsApplicationUriOfHost(applicationUri, certificateHostName))
             {
                 certificateValidationResults = ECertificateValidationResults.ApplicationUriInvalid;
                 statusCode = BadCertificateUriInvalid;
@@ -135,35 +134,6 @@ namespace GalvaVan.LANTAVIA_SRV_UA
                 return EServerStatusCode.StsGood;
             }
             return EServerStatusCode.StsBadCertificateInvalid;
-        }
-
-        /// <summary>
-        /// Collects the DNS names ([2]) and URIs ([6]) of the subject alternative name extension
-        /// </summary>
-        private static void ReadSubjectAltNames(X509Certificate2 certificate, List<string> dnsNames, List<string> uris)
-        {
-            X509Extension extension = certificate.Extensions[SubjectAltNameOid];
-            if (extension == null)
-            {
-                return;
-            }
-            AsnReader names = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
-            while (names.HasData)
-            {
-                Asn1Tag tag = names.PeekTag();
-                if (tag.TagClass == TagClass.ContextSpecific && tag.TagValue == 2)
-                {
-                    dnsNames.Add(names.ReadCharacterString(UniversalTagNumber.IA5String, tag));
-                }
-                else if (tag.TagClass == TagClass.ContextSpecific && tag.TagValue == 6)
-                {
-                    uris.Add(names.ReadCharacterString(UniversalTagNumber.IA5String, tag));
-                }
-                else
-                {
-                    names.ReadEncodedValue();
-                }
-            }
         }
 
         private static string FirstLabel(string hostName)
