@@ -126,4 +126,23 @@ public class ReloadTests
             Assert.False(server.Logged("Exception"));
         }
     }
+
+    [Fact]
+    public void SymbolReload_MovedAddress_KeptSubscriptionGetsTheNewValue()
+    {
+        using (var server = new TestServer())
+        {
+            var session = server.Server.CreateSession("ReloadTests");
+            server.Server.ActivateSession(session, null);
+            object speed = null;
+            server.Server.CreateMonitoredItem(session, server.Id(DB1 + ".Symbols.Speed.Value"), (s, item, value, doNotBlock) => speed = value.WrappedValue.Value);
+            Assert.True(TestServer.WaitFor(() => Equals(speed, 1234u)));
+
+            server.EditConfig("FullAddress=Data:1:50:DWORD", "FullAddress=Data:1:70:DWORD");
+            server.EditConfig("Value=1234", "Value=4321");
+            server.Request(new CServerThreadMessageSymbolReload(EMessageType.Request, EMessageID.reloadSingleSymbol) { ParentNodeId = server.Id(DB1), SymbolNodeId = server.Id(DB1 + ".Symbols.Speed") });
+
+            Assert.True(TestServer.WaitFor(() => Equals(speed, 4321u)));
+        }
+    }
 }

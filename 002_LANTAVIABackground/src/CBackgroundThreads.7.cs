@@ -324,9 +324,23 @@ namespace LANTAVIA.Background
             // without adding nodes.
             string symbolsFolderNodeIdIdentifier = symbolsFolderNodeId.Identifier.ToString();
             var addressInfoObject = (m_server.NodeManager.FindInMemoryNode(new NodeId(symbolsFolderNodeIdIdentifier + "." + symbolName + ".Value", m_server.InstanceNamespaceIndex)) as VariableNode)?.UserData as GalvaVan.LANTAVIA_SRV_UA.CHFBDrvProcessDataAddressInfo;
+            var symbolBefore = addressInfoObject?.SymbolInfo;
             if (addressInfoObject != null && FillAddressInfoObjectFromPhysicalSymbolObject(symbolName, symbolHandle, ref addressInfoObject))
             {
                 rc = SetSingleFlatPhysicalSymbolNode(symbolsFolderNodeIdIdentifier, symbolsFolderNodeId, symbolName, addressInfoObject, false);
+
+                // A moved address takes the exception of the kept subscriptions along: deregistered
+                // at the old address, then registered at the new one with the same cookie.
+                lock (addressInfoObject.Value.MonitoredItems)
+                {
+                    if (addressInfoObject.SymbolInfo.FullAddress != symbolBefore.FullAddress && addressInfoObject.Value.MonitoredItems.Count > 0)
+                    {
+                        foreach (var symbol in new[] { symbolBefore, addressInfoObject.SymbolInfo })
+                        {
+                            RegisterDataChangeExceptionAtDriver(symbol != symbolBefore, symbol.DBNo, (uint)symbol.MemArea, symbol.TiaShMemOffset, symbol.BitNo, symbol.FullAddress, (byte)symbol.DataType, (byte)symbol.EguType, (ushort)symbol.ArraySize, addressInfoObject.AcquireCookie());
+                        }
+                    }
+                }
             }
 
             return rc;

@@ -51,7 +51,7 @@ namespace ServerService
                             }
                             break;
                         default:
-                            Console.WriteLine("Commands: reload, stop, load FILE, channels, symbols NODEID, symbol PARENTID SYMBOLID, log, quit (NODEID as ns=INDEX;s=IDENTIFIER)");
+                            Console.WriteLine("Commands: reload, stop, load FILE, channels, symbols OBJECTID, symbol OBJECTID SYMBOLID, log, quit (OBJECTID: a data block's ns=INDEX;s=IDENTIFIER, SYMBOLID: OBJECTID.Symbols.NAME)");
                             break;
                     }
                 }
