@@ -113,6 +113,24 @@ public class ServerSessionTests : IDisposable
     }
 
     [Fact]
+    public void StartWithoutUsableSecurityProfile_IsReportedAsFailedWithoutEndpoints()
+    {
+        var settings = File.ReadAllText(m_configFile).Replace("Enabled=\"true\"", "Enabled=\"false\"");
+        File.WriteAllText(m_configFile, string.Join("\n", settings.Split('\n').Where(X => !X.Contains("Basic256Sha256"))));
+        var service = new CHFBOPCUAServerService();
+        service.Start();
+        try
+        {
+            WaitForLine("error: SOLNENIA UA Server: StartUAStuff: Exception!");
+            lock (m_syncConsole) Assert.DoesNotContain("Endpoint:", m_console.ToString());
+        }
+        finally
+        {
+            service.Stop();
+        }
+    }
+
+    [Fact]
     public void ClientSession_CreateActivateContactClose_ReachTheForeground()
     {
         using (var server = new TestServer())

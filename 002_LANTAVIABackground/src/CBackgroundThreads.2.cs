@@ -47,10 +47,10 @@ namespace LANTAVIA.Background
                     //Delete the nodes from the OPC UA Address Space in memory
                     NodeId nodeId = new NodeId($"{"SOLNENIA-Server"}.{"Channels"}.{nameChannelNode.Name}", m_server.InstanceNamespaceIndex);
                     // The in-memory node is looked up before DeleteNode runs, because after
-                    // deletion it can no longer be found. The cast yields null when the node is
-                    // missing or is not an InstanceNode, and that null is still added to the list.
+                    // deletion it can no longer be found. The list holds this channel's node alone,
+                    // and its event is sent only when the delete succeeds.
                     InstanceNode targetModelNode = m_server.NodeManager.FindInMemoryNode(nodeId) as InstanceNode;
-                    instanceNodeList.Add(targetModelNode);
+                    instanceNodeList = new List<InstanceNode> { targetModelNode };
 
                     //Delete the node from the OPC UA Address Space
                     UnifiedAutomation.UaBase.StatusCode statusCode = m_server.NodeManager.DeleteNode(m_server.DefaultRequestContext, nodeId, true);
@@ -58,9 +58,7 @@ namespace LANTAVIA.Background
                     // After a failure the driver entries for that channel stay in place.
                     if (statusCode == StatusCodes.Good)
                     {
-                        // This success message is written with the error entry type, so it shows
-                        // up among errors in the log viewer.
-                        parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, $"SOLNENIA UA Server Thread: NodeManager.DeleteNode({nodeId.ToString()}) successful");
+                        parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, $"SOLNENIA UA Server Thread: NodeManager.DeleteNode({nodeId.ToString()}) successful");
 
                         //Delete the respective items from the driver object and value dictionaries
                         m_DrvObjectDict = m_DrvObjectDict.Where(X => X.Key == "SOLNENIA-Server").ToDictionary(X => X.Key, X => X.Value);
@@ -69,9 +67,6 @@ namespace LANTAVIA.Background
                         // scheme changes, these entries will no longer be removed.
                         m_DrvVariablesDict = m_DrvVariablesDict.Where(X => !X.Key.StartsWith("SOLNENIA-Server.Channels")).ToDictionary(X => X.Key, X => X.Value);
 
-                        // instanceNodeList grows with every channel visited, including ones whose
-                        // delete failed. Each successful delete sends the event for every node
-                        // collected so far, so earlier nodes are reported again.
                         m_server.NodeManager.SendAddressSpaceChangedEvent(instanceNodeList, ModelChangeStructureVerbMask.NodeDeleted);
                     }
                     else
@@ -145,8 +140,8 @@ namespace LANTAVIA.Background
                     {
                         Trace.WriteLine(e.ToString());
                         // A retry happens only for this specific combination of status code and
-                        // HResult. Any other StatusException ends the loop with the server left
-                        // unstarted, and the exception is only traced.
+                        // HResult. Any other StatusException is thrown on, so the start is
+                        // reported as failed.
                         if (e.StatusCode == StatusCodes.BadConfigurationError && e.HResult == unchecked((int)0x80131600))
                         {
                             SecurityProfile sp = null;
@@ -158,12 +153,15 @@ namespace LANTAVIA.Background
                                 // This enables the Basic256Sha256 profile and saves the settings
                                 // before the retry, so the next Start reads the changed
                                 // configuration. If the profile is not in the list, start stays
-                                // false and the loop exits, which prevents an endless retry.
+                                // false and the exception is thrown on, which prevents an endless
+                                // retry.
                                 sp.Enabled = true;
                                 ApplicationInstance.Default.ApplicationSettings.Save();
                                 start = true;
                             }
                         }
+                        if (!start)
+                            throw;
                     }
                 }
                 while (start);

@@ -250,12 +250,12 @@ namespace LANTAVIA.Background
                 // passed as the property name and as the driver property name.
                 if (addNodesToNodeManager)
                 {
-                    SetPropertyAddressInfoAtPropertyNode(nodeId, dataTypeNodeId,
+                    bSuccess = SetPropertyAddressInfoAtPropertyNode(nodeId, dataTypeNodeId,
                         objectName, propertyName, propertyName, browseName, currentValue, true);
                 }
                 else
                 {
-                    SetPropertyAddressInfoAtPropertyNode(nodeId, dataTypeNodeId,
+                    bSuccess = SetPropertyAddressInfoAtPropertyNode(nodeId, dataTypeNodeId,
                                                 objectName, propertyName, propertyName, browseName, currentValue, false);
                 }
             }

@@ -201,8 +201,7 @@ namespace LANTAVIA.Background
         /// <returns>True if successful.</returns>
         private bool ReloadConfigFromBGS(string nodeIdStringServer)
         {
-            // Returns false when adding server nodes fails or an exception is thrown; a failure in
-            // AddChannelNodes only suppresses the completion message and still returns true.
+            // Returns false when adding server or channel nodes fails or an exception is thrown.
             bool success = true;
             try
             {
@@ -248,6 +247,13 @@ namespace LANTAVIA.Background
                         parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, s3);
                         logger.LogInformation(s3);
                     }
+                    else
+                    {
+                        var tmp1 = "SOLNENIA UA Server Thread: Reload: Failed to add channel nodes!";
+                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tmp1);
+                        this.logger.LogError(tmp1);
+                        success = false;
+                    }
                 }
                 else
                 {
@@ -268,7 +274,7 @@ namespace LANTAVIA.Background
 
         /// <summary>
         /// Walks the ids to add, rebuilds the whole subtree of each driver object once, and then
-        /// drops every remaining id that contains that object's name. addedNodes is never
+        /// drops every remaining id that has that object's name as a segment. addedNodes is never
         /// incremented, so the return value is always 0.
         /// </summary>
         private int AddNewNodes(IEnumerable<string> nodeIDsToAdd)
@@ -287,12 +293,12 @@ namespace LANTAVIA.Background
                 CICSDrvObjectBase drvObject = null;
                 NodeId nodeIdToDelete;
 
-                // The loop ends only when the filter below removes the current id. If an id
-                // contains none of the four collection names and driverObjectName is still empty,
-                // the list never shrinks.
+                // Each pass takes the current id off the list, also when it names no driver
+                // object, so the list shrinks on every pass.
                 while (newNodeIDStringList.Count() > 0)
                 {
-                    idCompArr = newNodeIDStringList.First().Split('.');
+                    var newNodeIDString = newNodeIDStringList.First();
+                    idCompArr = newNodeIDString.Split('.');
                     // Reverse() is only used for Contains, so the order does not matter. The first
                     // collection matched is checked in the order Symbols, DataBlocks, Devices,
                     // Channels.
@@ -301,7 +307,7 @@ namespace LANTAVIA.Background
                     if (idCompArrInst.Contains("Symbols"))
                     {
                         DrvObjectsIndex = Array.IndexOf(idCompArr, "Symbols");
-                        if (DrvObjectsIndex != -1)
+                        if (DrvObjectsIndex != -1 && DrvObjectsIndex + 1 < idCompArr.Length)
                         {
                             idInDrvObjCollIndex = DrvObjectsIndex + 1;
                             // Symbols hang under their owning object, so the owner's name is two
@@ -329,7 +335,7 @@ namespace LANTAVIA.Background
                     else if (idCompArrInst.Contains("DataBlocks"))
                     {
                         DrvObjectsIndex = Array.IndexOf(idCompArr, "DataBlocks");
-                        if (DrvObjectsIndex != -1)
+                        if (DrvObjectsIndex != -1 && DrvObjectsIndex + 1 < idCompArr.Length)
                         {
                             idInDrvObjCollIndex = DrvObjectsIndex + 1;
                             driverObjectName = idCompArr[idInDrvObjCollIndex];
@@ -346,7 +352,7 @@ namespace LANTAVIA.Background
                     else if (idCompArrInst.Contains("Devices"))
                     {
                         DrvObjectsIndex = Array.IndexOf(idCompArr, "Devices");
-                        if (DrvObjectsIndex != -1)
+                        if (DrvObjectsIndex != -1 && DrvObjectsIndex + 1 < idCompArr.Length)
                         {
                             idInDrvObjCollIndex = DrvObjectsIndex + 1;
                             driverObjectName = idCompArr[idInDrvObjCollIndex];
@@ -362,7 +368,7 @@ namespace LANTAVIA.Background
                     else if (idCompArrInst.Contains("Channels"))
                     {
                         DrvObjectsIndex = Array.IndexOf(idCompArr, "Channels");
-                        if (DrvObjectsIndex != -1)
+                        if (DrvObjectsIndex != -1 && DrvObjectsIndex + 1 < idCompArr.Length)
                         {
                             idInDrvObjCollIndex = DrvObjectsIndex + 1;
                             driverObjectName = idCompArr[idInDrvObjCollIndex];
@@ -377,10 +383,11 @@ namespace LANTAVIA.Background
                     }
                     if (!string.IsNullOrEmpty(driverObjectName))
                     {
-                        // Contains is a substring match, so one object named "Ch1" also removes
-                        // pending ids for "Ch10".
-                        newNodeIDStringList = newNodeIDStringList.Where(item => !item.Contains(driverObjectName)).ToList();
+                        // The name is matched as a whole segment, so "Ch1" keeps the pending ids
+                        // of "Ch10".
+                        newNodeIDStringList = newNodeIDStringList.Where(item => !item.Split('.').Contains(driverObjectName)).ToList();
                     }
+                    newNodeIDStringList.Remove(newNodeIDString);
                 }
             }
             catch (Exception ex)
@@ -409,14 +416,14 @@ namespace LANTAVIA.Background
                 NodeId nodeIdToDelete;
                 var oldNodeIDStringList = nodeIDStringsToRemove.ToList();
 
-                // DrvObjectsIndex keeps its value from the previous pass; if an id matches none of
-                // the collection names, it is reused or stays -1, and in the -1 case the id is
-                // never removed from the list.
+                // DrvObjectsIndex is found anew for each id; an id in none of the collections, or
+                // a collection's own id, is deleted on its own.
                 while (oldNodeIDStringList.Count() > 0)
                 {
                     var oldNodeIDString = oldNodeIDStringList.First();
                     idCompArr = oldNodeIDString.Split('.');
                     var idCompArrInst = idCompArr.Reverse();
+                    DrvObjectsIndex = -1;
 
                     if (idCompArrInst.Contains("Symbols"))
                     {
@@ -434,11 +441,9 @@ namespace LANTAVIA.Background
                     {
                         DrvObjectsIndex = Array.IndexOf(idCompArr, "Channels");
                     }
-                    if (DrvObjectsIndex != -1)
+                    if (DrvObjectsIndex != -1 && DrvObjectsIndex + 1 < idCompArr.Length)
                     {
                         idInDrvObjCollIndex = DrvObjectsIndex + 1;
-                        // This throws when the collection name is the last segment. The exception
-                        // ends the loop and any ids still in the list are left in place.
                         driverObjectName = idCompArr[idInDrvObjCollIndex];
 
                         // This is never true after indexing one past the collection name above, so
@@ -460,6 +465,11 @@ namespace LANTAVIA.Background
                             // longer exist.
                             var retVal = oldNodeIDStringList.Remove(oldNodeIDString);
                         }
+                    }
+                    else
+                    {
+                        m_server.NodeManager.DeleteNode(m_server.DefaultRequestContext, new NodeId(oldNodeIDString, m_server.InstanceNamespaceIndex), true);
+                        oldNodeIDStringList.Remove(oldNodeIDString);
                     }
                 }
             }
@@ -583,9 +593,8 @@ namespace LANTAVIA.Background
                 {
                     driverOject = tmpDrvObjectDict.Value as CICSDrvObjectsWhSymbolList;
                     // The node id is taken from the object's Tag, which has to have been set to a
-                    // NodeId when the node was built. The update result is ignored, so this
-                    // returns true even when the update fails.
-                    UpdateAllSymbolNodesOfDriverObject(driverOject, driverOject.Name, driverOject.Tag as NodeId);
+                    // NodeId when the node was built. The update result is returned.
+                    success = UpdateAllSymbolNodesOfDriverObject(driverOject, driverOject.Name, driverOject.Tag as NodeId);
                 }
             }
             catch (Exception ex)

@@ -41,7 +41,7 @@ namespace LANTAVIA.Background {
                                     // the same node, so its address info stands for the whole
                                     // entry.
                                     CHFBDrvPropertyAddressInfo addrInfo = entry.Value.MonitoredItems[0].ItemHandle.NodeHandle.UserData as CHFBDrvPropertyAddressInfo;
-                                    if (addrInfo != null)
+                                    if (addrInfo != null && entry.Value.PropertyType == CHFBDrvPropertyValue.EPropertyType.driverObjectVar)
                                     {
                                         // Groups entries by driver object name so each driver
                                         // object is asked for all its properties in one
@@ -90,10 +90,8 @@ namespace LANTAVIA.Background {
                                     {
                                         lock (monItemEntry.MonitoredItems)
                                         {
-                                            // Only driverObjectVar entries are requested, yet the
-                                            // result loop indexes driverEntry.Value by position;
-                                            // the two lists stay aligned only while every entry of
-                                            // a driver is of that type.
+                                            // Only driverObjectVar entries are grouped, so the
+                                            // result loop can index driverEntry.Value by position.
                                             if (monItemEntry.PropertyType == CHFBDrvPropertyValue.EPropertyType.driverObjectVar)
                                                 requestedDrvProperties.Add((monItemEntry.MonitoredItems[0].ItemHandle.NodeHandle.UserData as CHFBDrvPropertyAddressInfo).DrvPropertyName);
                                         }
@@ -171,7 +169,7 @@ namespace LANTAVIA.Background {
                                                         // -2147024809 is 0x80070057 (E_INVALIDARG). It is
                                                         // handled here on the view that the value type had
                                                         // no matching Variant; any other exception is
-                                                        // swallowed without logging.
+                                                        // logged.
                                                         if (excep1.HResult == -2147024809)  // invalid argument exception
                                                         {
                                                             // GetType() needs a non-null value; a null value
@@ -200,16 +198,17 @@ namespace LANTAVIA.Background {
                                                                     UnifiedAutomation.UaBase.StatusCodes.Good);
                                                             }
                                                         }
+                                                        else
+                                                        {
+                                                            parent.Logger.LogException(excep1, excep1.StackTrace);
+                                                        }
                                                     }
-
-                                                    // The index moves on only when the entry still has
-                                                    // monitored items; if a subscription was removed
-                                                    // between grouping and here, later values go to the
-                                                    // wrong entries.
-                                                    drvPropValIndex++;
                                                 }
                                             }
                                         }
+                                        // The index moves on with every result, also for an entry
+                                        // whose subscription was removed after grouping.
+                                        drvPropValIndex++;
                                     }
                                 }
                                 else
@@ -579,10 +578,11 @@ namespace LANTAVIA.Background {
                                             Logger.LogDebugHist(msg);
                                         }
                                     }
-                                    catch (System.Exception)
+                                    catch (System.Exception excep)
                                     {
-                                        // A failure on one entry skips only that entry, with no
-                                        // logging, so the rest of the batch is still published.
+                                        // A failure on one entry is logged and skips only that
+                                        // entry, so the rest of the batch is still published.
+                                        parent.Logger.LogException(excep, excep.StackTrace);
                                         continue;
                                     }
                                 }
@@ -623,8 +623,9 @@ namespace LANTAVIA.Background {
         private Variant BuildVariantFromObject(
             object objValue)
         {
-            // Unknown types return Variant.Null and are logged; a null input would throw at
-            // GetType in the else branch.
+            // Unknown types are logged and throw an ArgumentException (E_INVALIDARG), for which
+            // the caller publishes the value as text; a null input would throw at GetType in the
+            // else branch.
             Variant retVarVal = Variant.Null;
             string msg;
 
@@ -672,6 +673,7 @@ namespace LANTAVIA.Background {
             {
                 msg = string.Format("Type {0} not yet supported!", objValue.GetType().ToString());
                 logger.LogError(msg);
+                throw new ArgumentException(msg);
             }
 
             return retVarVal;

@@ -94,8 +94,8 @@ namespace LANTAVIA.Background {
       // whole stop signal.
       stoppedServerThreadEvent = new ManualResetEvent(false);
       // Waits at most 10000 ms. If the thread has not reached the end of its state machine by
-      // then, Stop returns anyway and closes the event while the thread may still call Set on it
-      // later.
+      // then, Stop returns anyway, closes the event and drops it, so a thread that ends later has
+      // no event to set.
       stoppedServerThreadEvent.WaitOne(10000, true);
       stoppedServerThreadEvent.Close();
       stoppedServerThreadEvent = null;
@@ -605,7 +605,8 @@ namespace LANTAVIA.Background {
           catch (Exception ex) {
             this.parent.Logger.LogException(ex, ex.StackTrace);
             this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: Exception! See the log file for a detailed fault description");
-            serverThreadState = EServerThreadStates.CheckMessageQueue;
+            // A failed step of the terminate sequence ends the thread; the stop check would not fire again.
+            serverThreadState = mainState == EMainOperations.serverTerminate ? EServerThreadStates.End : EServerThreadStates.CheckMessageQueue;
           }
         }
 
@@ -613,7 +614,7 @@ namespace LANTAVIA.Background {
         this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: State machine exit");
 
         // if the stop method was called, signal the waiting caller
-        this.stoppedServerThreadEvent.Set();
+        this.stoppedServerThreadEvent?.Set();
       }
       // Fatal exceptions
       catch (Exception ex) {
