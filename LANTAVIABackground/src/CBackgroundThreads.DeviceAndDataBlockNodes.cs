@@ -358,8 +358,7 @@ namespace LANTAVIA.Background
                         // Unlike the device case, this conflict is not written to the log file.
                         if (e.StatusCode == UnifiedAutomation.UaBase.StatusCodes.BadNodeIdExists)
                         {
-                            string msg = string.Format("SOLNENIA UA Server Thread: DataBlock '{0}': Node Id '{1}' is already assigned to another agent!", dataBlock.Name, nodeIdDataBlock.Identifier);
-                            parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, msg);
+                            parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, string.Format("SOLNENIA UA Server Thread: DataBlock '{0}': Node Id '{1}' is already assigned to another agent!", dataBlock.Name, nodeIdDataBlock.Identifier));
                         }
                         else
                         {
@@ -370,8 +369,7 @@ namespace LANTAVIA.Background
 
                 // The message is written whenever no exception escaped, including when no type
                 // definition matched and nothing was created.
-                string message = string.Format("Data block{0}: All nodes added", dataBlock.Name);
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.information, message);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.information, string.Format("Data block{0}: All nodes added", dataBlock.Name));
             }
             catch (Exception exc)
             {
@@ -517,8 +515,7 @@ namespace LANTAVIA.Background
                             {
                                 // An unsupported type skips only this property; the rest of the
                                 // category is still processed.
-                                string msg = string.Format("SOLNENIA UA Server Thread: data type '{0}' not yet supported!'", types[i].Name);
-                                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, msg);
+                                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, string.Format("SOLNENIA UA Server Thread: data type '{0}' not yet supported!'", types[i].Name));
                             }
 
                             // i is advanced for skipped properties too, so it stays aligned with

@@ -382,9 +382,7 @@ namespace LANTAVIA.Background
 					}
                     else
                     { 
-                        var sNodeIdentifier = symbolsFolderIdentifier + "." + symbolName + ".Value";
-
-                        m_ServerNodeList.Add(sNodeIdentifier);
+                        m_ServerNodeList.Add(symbolsFolderIdentifier + "." + symbolName + ".Value");
                     }
                 }
                 else
@@ -486,8 +484,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception exc)
             {
-                string sErrMsg = string.Format("SOLNENIA UA Server Thread: CreateOPCUAVariableDataSourceObject: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, sErrMsg);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: CreateOPCUAVariableDataSourceObject: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(exc, exc.StackTrace);
             } 
             // Entries are stored as the base type. The as cast yields null if the cached entry is
@@ -536,8 +533,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception exc)
             {
-                string sErrMsg = string.Format("SOLNENIA UA Server Thread: CreateOPCUAPropertyDataSourceObject: Exception! See the log file for a detailed fault description" );
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, sErrMsg);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: CreateOPCUAPropertyDataSourceObject: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(exc, exc.StackTrace);
             }
 
@@ -569,8 +565,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception exc)
             {
-                string sErrMsg = string.Format("SOLNENIA UA Server Thread: CreateDrvProcessDataSourceObject: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, sErrMsg);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: CreateDrvProcessDataSourceObject: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(exc, exc.StackTrace);
             }
 

@@ -160,8 +160,7 @@ namespace LANTAVIA.Background {
                                                         }
                                                         else
                                                         {
-                                                            string errorMsg = string.Format("SOLNENIA UA Server Thread: Property '{0}': value = null", requestedDrvProperties[drvPropValIndex]);
-                                                            parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
+                                                            parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, string.Format("SOLNENIA UA Server Thread: Property '{0}': value = null", requestedDrvProperties[drvPropValIndex]));
                                                         }
                                                     }
                                                     catch (System.Exception excep1)
@@ -237,8 +236,7 @@ namespace LANTAVIA.Background {
             {
                 // Any exception here drops the rest of this poll cycle for every remaining driver
                 // object; the next call starts over from the dictionary.
-                string errorMsg = string.Format("SOLNENIA UA Server Thread: PollPropertiesAtDrv: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: PollPropertiesAtDrv: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(excep, excep.StackTrace);
             }
         }
@@ -402,8 +400,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.SByte:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (sbyte)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (sbyte)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToSByte(value));
@@ -411,8 +408,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.UInt16:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (ushort)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (ushort)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToUInt16(value));
@@ -420,8 +416,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.Int16:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (short)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (short)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToInt16(value));
@@ -429,8 +424,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.UInt32:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (uint)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (uint)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToUInt32(value));
@@ -438,8 +432,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.Int32:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (int)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (int)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToInt32(value));
@@ -447,8 +440,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.Float:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (float)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (float)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToSingle(value));
@@ -462,8 +454,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.UInt64:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (ulong)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (ulong)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToUInt64(value));
@@ -471,8 +462,7 @@ namespace LANTAVIA.Background {
                                                                                                         case BuiltInType.Int64:
                                                                                                             if (varTypeInfo.ValueRank == ValueRanks.OneDimension)
                                                                                                             {
-                                                                                                                var convArr = Array.ConvertAll((double[])value, x => (long)x);
-                                                                                                                val = new Variant(convArr);
+                                                                                                                val = new Variant(Array.ConvertAll((double[])value, x => (long)x));
                                                                                                             }
                                                                                                             else
                                                                                                                 val = new Variant(Convert.ToInt64(value));
@@ -607,8 +597,7 @@ namespace LANTAVIA.Background {
             }
             catch (System.Exception excep)
             {
-                string errorMsg = string.Format("SOLNENIA UA Server Thread: PollExceptionsAtDrv: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: PollExceptionsAtDrv: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(excep, excep.StackTrace);
             }
         }  // "PollExceptionsAtDrv"
@@ -749,8 +738,7 @@ namespace LANTAVIA.Background {
                             (valueEntry as CDrvPropertyValueOfScalarType).Value = currSingleVal.ToString();
                             break;
                         default:
-                            string msg = string.Format("SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Type conversion to '{0}' not yet implemented!", valueEntry.TypeInfo.BuiltInType.ToString());
-                            logger.LogError(msg);
+                            logger.LogError(string.Format("SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Type conversion to '{0}' not yet implemented!", valueEntry.TypeInfo.BuiltInType.ToString()));
                             break;
                     }
                 }
@@ -783,17 +771,15 @@ namespace LANTAVIA.Background {
                 }
                 catch (System.Exception excep)
                 {
-                    string errorMsg = string.Format("SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Exception!" +
+                    parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Exception!" +
                         "See the log file for a detailed fault description");
-                    parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
                     parent.Logger.LogException(excep, excep.StackTrace);
                 }
             }
             catch (System.Exception excep)
             {
-                string errorMsg = string.Format("SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Exception! " +
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: WritePropertyValueAndStatusToNodeManager: Exception! " +
                     "See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
                 parent.Logger.LogException(excep, excep.StackTrace);
             }
         }
@@ -831,9 +817,8 @@ namespace LANTAVIA.Background {
                         valueChangeCallbackCounter++;
                         if (valueChangeCallbackCounter % 100 == 0)
                         {
-                            string msg = string.Format("SOLNENIA UA Server Thread::Monitoreditem.Callback has been called {0} times!",
-                                                        valueChangeCallbackCounter);
-                            logger.LogDebugHist(msg);
+                            logger.LogDebugHist(string.Format("SOLNENIA UA Server Thread::Monitoreditem.Callback has been called {0} times!",
+                                                        valueChangeCallbackCounter));
                         }
 
                     }
@@ -842,9 +827,8 @@ namespace LANTAVIA.Background {
             }
             catch (System.Exception excep)
             {
-                string errorMsg = string.Format("SOLNENIA UA Server Thread: WriteProcessValueAndStatusToNodeManager: Exception! " +
+                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: WriteProcessValueAndStatusToNodeManager: Exception! " +
                     "See the log file for a detailed fault description");
-                parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.error, errorMsg);
                 parent.Logger.LogException(excep, excep.StackTrace);
             }
         }

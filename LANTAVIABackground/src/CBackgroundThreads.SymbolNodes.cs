@@ -764,9 +764,7 @@ namespace LANTAVIA.Background
 
 						// The count is the number of handles walked, not only the number added
 						// successfully.
-						string strLogMessage = string.Format("DriverObject '{0}': {1} symbols added! runtime = {2}", drvobject.Name, i, runTime.TotalSeconds);
-
-						this.parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.information, strLogMessage);
+						this.parent.Write2LogViewer(ServerService.ELOG_ENTRY_TYPES.information, string.Format("DriverObject '{0}': {1} symbols added! runtime = {2}", drvobject.Name, i, runTime.TotalSeconds));
 					}
 				}
 			}

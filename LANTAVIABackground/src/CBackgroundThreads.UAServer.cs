@@ -87,8 +87,7 @@ namespace LANTAVIA.Background
         {
             try
             {
-                string message = $"SOLNENIA UA Server Thread: Configuration loaded!";
-                parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, message);
+                parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: Configuration loaded!");
             }
             catch (Exception exc)
             {

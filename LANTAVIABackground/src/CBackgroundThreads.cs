@@ -141,8 +141,7 @@ namespace LANTAVIA.Background {
           // Every call is counted, but only every 100th call is logged, so frequent register calls
           // do not flood the debug history. The unsigned counter wraps to 0 on overflow.
           if ((exceptionRegCounter % 100) == 0) {
-            var s = string.Format("SOLNENIA UA Server Thread::RegisterException called {0} times!", this.exceptionRegCounter);
-            logger.LogDebugHist(s);
+            logger.LogDebugHist(string.Format("SOLNENIA UA Server Thread::RegisterException called {0} times!", this.exceptionRegCounter));
           }
 
           // The same driver call is used for both directions; the third argument true registers
@@ -150,22 +149,17 @@ namespace LANTAVIA.Background {
           // where the notifications are delivered.
           rc = m_solneniaDrv.RegisterException(this.m_ourProcess.Id, CICSDrv.CONST_EXCEPTION_QUEUE_OPCUA, true, dataBlockHandle, exceptionAddressParam1, exceptionAddressParam2, exceptionAddressParam3, exceptionAddressParam4, (CICSDrv.EFIXBlockTyp_t)fixBlockType, cookie, (CICSDrv.EEguTyp_t)eguType, noOfElements);
           if (!rc) {
-            var s = string.Format("SOLNENIA UA Server Thread::RegisterException failed! Last hr = {0}", this.m_solneniaDrv.Last_COM_HResult);
-
-            this.logger.LogError(s);
+            this.logger.LogError(string.Format("SOLNENIA UA Server Thread::RegisterException failed! Last hr = {0}", this.m_solneniaDrv.Last_COM_HResult));
           }
         } else {
           this.exceptionUnregCounter++;
           if ((this.exceptionUnregCounter % 100) == 0) {
-            var s = string.Format("SOLNENIA UA Server Thread::DeregisterException called {0} times!", this.exceptionUnregCounter);
-            this.logger.LogDebugHist(s);
+            this.logger.LogDebugHist(string.Format("SOLNENIA UA Server Thread::DeregisterException called {0} times!", this.exceptionUnregCounter));
           }
 
           rc = m_solneniaDrv.RegisterException(this.m_ourProcess.Id, CICSDrv.CONST_EXCEPTION_QUEUE_OPCUA, false, dataBlockHandle, exceptionAddressParam1, exceptionAddressParam2, exceptionAddressParam3, exceptionAddressParam4, (CICSDrv.EFIXBlockTyp_t)fixBlockType, cookie, (CICSDrv.EEguTyp_t)eguType, noOfElements);
           if (!rc) {
-            var s = string.Format("SOLNENIA UA Server Thread::RegisterException failed! Last hr = {0}", this.m_solneniaDrv.Last_COM_HResult);
-
-            this.logger.LogError(s);
+            this.logger.LogError(string.Format("SOLNENIA UA Server Thread::RegisterException failed! Last hr = {0}", this.m_solneniaDrv.Last_COM_HResult));
           }
         }
       } catch (Exception e) {
@@ -250,19 +244,19 @@ namespace LANTAVIA.Background {
                     switch (currentMessage.MsgId) {
                       // received commands from foreground are requests
                       case CThreadMessage.EMessageID.serverStart:
-                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, String.Format("SOLNENIA UA Server Thread: Start command received!"));
+                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: Start command received!");
                         serverThreadState = EServerThreadStates.ReadConfig;
                         break;
 
                       // received commands from foreground are requests
                       case CThreadMessage.EMessageID.serverStop:
                         mainState = EMainOperations.serverStopped;
-                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, String.Format("SOLNENIA UA Server Thread: Stop command received!!"));
+                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: Stop command received!!");
                         break;
 
                       // received commands from foreground are requests
                       case CThreadMessage.EMessageID.serverReload:
-                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, String.Format("SOLNENIA UA Server Thread: Reload command received"));
+                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: Reload command received");
                         serverThreadState = EServerThreadStates.ReloadConfigFromBGS;
                         break;
 
@@ -337,7 +331,7 @@ namespace LANTAVIA.Background {
                         // request is logged and dropped. No response is sent in either case.
                         if (mainState == EMainOperations.serverStopped) {
 
-                          this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, String.Format("SOLNENIA UA Server Thread: Loading configuration..."));
+                          this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: Loading configuration...");
 
                           // configFilePath is read here but not used in this branch.
                           var configFilePath = (currentMessage as CServerThreadMessage).configFile;
@@ -346,7 +340,7 @@ namespace LANTAVIA.Background {
                           mainState = EMainOperations.ChannelReload;
                           serverThreadState = EServerThreadStates.ReloadChannels;
                         } else {
-                          this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, String.Format("SOLNENIA UA Server Thread: Configuration load request not allowed while server is running"));
+                          this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: Configuration load request not allowed while server is running");
 
                         }
                         break;
@@ -548,7 +542,7 @@ namespace LANTAVIA.Background {
                       this.parent.Logger.LogInformation("SOLNENIA UA Server Thread: At least one channel thread still running!");
                       Thread.Sleep(250);
                     } else {
-                      this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, String.Format("SOLNENIA UA Server Thread: All channel threads are terminated!"));
+                      this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, "SOLNENIA UA Server Thread: All channel threads are terminated!");
                       if (mainState == EMainOperations.serverTerminate) {
                         // Disconnect from the driver
                         serverThreadState = EServerThreadStates.DiconnectFromDriverProcess;
@@ -565,7 +559,7 @@ namespace LANTAVIA.Background {
                   // sends a new terminate message to every channel thread.
                   if (isAliveAny) {
                     this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.warning,
-                      String.Format("SOLNENIA UA Server Thread: Channel thread termination timed-out!"));
+                      "SOLNENIA UA Server Thread: Channel thread termination timed-out!");
                   }
                 } else {
 

@@ -332,9 +332,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception ex)
             {
-                string tempString;
-                tempString = string.Format("SOLNENIA UA Server Thread: WriteBadStatusToNodeManager: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tempString);
+                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: WriteBadStatusToNodeManager: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(ex, ex.StackTrace);
             }
         }
@@ -379,10 +377,8 @@ namespace LANTAVIA.Background
                     new LocalizedText(string.Format("{0};{1}", messageType, message))
                 );
                 // the update the event fields that have meanings defined
-                var now = DateTime.UtcNow;
                 // Time uses the same UTC instant as the buffered copy of the event.
-                var path = ev.ToPath(new QualifiedName("Time", m_server.TypeNamespaceIndex));
-                ev.Set(path, now);
+                ev.Set(ev.ToPath(new QualifiedName("Time", m_server.TypeNamespaceIndex)), DateTime.UtcNow);
                 ev.Set(ev.ToPath(new QualifiedName("Message", m_server.TypeNamespaceIndex)), message);
                 // The enum's numeric value is sent: dummy = 0, error = 1, warning = 2, information
                 // = 3, debugCOM = 4, debugHist = 5. Reordering ELOG_ENTRY_TYPES changes what
@@ -405,9 +401,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception ex)
             {
-                string tempString;
-                tempString = string.Format("SOLNENIA UA Server Thread: SendLogViewerMessage: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tempString);
+                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: SendLogViewerMessage: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(ex, ex.StackTrace);
             }
 
@@ -474,9 +468,7 @@ namespace LANTAVIA.Background
             }
             catch (Exception ex)
             {
-                string tempString;
-                tempString = string.Format("SOLNENIA UA Server Thread: AddField: Exception! See the log file for a detailed fault description");
-                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tempString);
+                parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: AddField: Exception! See the log file for a detailed fault description");
                 parent.Logger.LogException(ex, ex.StackTrace);
             }
         }
