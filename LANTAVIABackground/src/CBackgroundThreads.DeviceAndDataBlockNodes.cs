@@ -631,11 +631,11 @@ namespace LANTAVIA.Background
                         break;
 
                     case UnifiedAutomation.UaBase.DataTypes.Int32:
-                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Int32, new UnifiedAutomation.UaBase.Variant((int)0), false), driverObjectName, propertyName, drvProperyName, browseName);
+                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Int32, new UnifiedAutomation.UaBase.Variant(0), false), driverObjectName, propertyName, drvProperyName, browseName);
                         break;
 
                     case UnifiedAutomation.UaBase.DataTypes.Boolean:
-                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Boolean, new UnifiedAutomation.UaBase.Variant((bool)false), false), driverObjectName, propertyName, drvProperyName, browseName);
+                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Boolean, new UnifiedAutomation.UaBase.Variant(false), false), driverObjectName, propertyName, drvProperyName, browseName);
                         break;
 
                     case UnifiedAutomation.UaBase.DataTypes.Float:
@@ -650,7 +650,7 @@ namespace LANTAVIA.Background
                     case 3050:
                     case 3053:
                         // Enumerations are served as Int32 with an initial value of 0.
-                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Int32, new UnifiedAutomation.UaBase.Variant((int)0), false), driverObjectName, propertyName, drvProperyName, browseName);
+                        propertyInfo = new GalvaVan.LANTAVIA_SRV_UA.CHFBDrvPropertyAddressInfo(this.CreateOPCUAVariableDataSourceObject(nodeId, UnifiedAutomation.UaBase.TypeInfo.Scalars.Int32, new UnifiedAutomation.UaBase.Variant(0), false), driverObjectName, propertyName, drvProperyName, browseName);
                         break;
 
                     default:

@@ -233,7 +233,7 @@ namespace LANTAVIA.Background
                 // reach subscribers through it.
                 SOLNENIADrvObject1Settings.NotifierParent = ObjectIds.Server;
 
-                m_ServerNode = m_server.NodeManager.CreateObject(m_server.DefaultRequestContext, SOLNENIADrvObject1Settings as CreateObjectSettings);
+                m_ServerNode = m_server.NodeManager.CreateObject(m_server.DefaultRequestContext, SOLNENIADrvObject1Settings);
 
                 // Methods are attached right after the root object exists and before the child
                 // nodes are built.

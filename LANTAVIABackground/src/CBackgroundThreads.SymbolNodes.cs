@@ -140,7 +140,7 @@ namespace LANTAVIA.Background
                             // SymbolInfo is assigned before ParseError is checked. On "Error path
                             // 1" the failed parse result therefore stays on addressInfoObject even
                             // though the method returns false.
-                            addressInfoObject.SymbolInfo = (LANTAVIADrvClassLibrary.CICSDrvSymbol)parsedHierSymbol;
+                            addressInfoObject.SymbolInfo = parsedHierSymbol;
                             // ParseIOAddressAtDrv can return true with a non-null object that
                             // still reports a parse error. Only the hierarchical path checks for
                             // this.

@@ -102,29 +102,29 @@ namespace SOLNENIAClassLibrary
                         switch (newChannel.CommWay)
                         {
                             case CHFBChannel.ECommWay_t.ECommWay_FMS_CIF_50:
-                                newChannel = new CHFBChannel_FMS_CIF_50(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_FMS_CIF_50(this, newChannel.Handle);
                                 break;
 
                             case CHFBChannel.ECommWay_t.ECommWay_FDL_CIFX:
-                                newChannel = new CHFBChannel_FDL_CIFX(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_FDL_CIFX(this, newChannel.Handle);
                                 break;
 
                             case CHFBChannel.ECommWay_t.ECommWay_PROFIBUS_DP:
-                                newChannel = new CHFBChannel_DP_CIFX_CIF50(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_DP_CIFX_CIF50(this, newChannel.Handle);
                                 break;
 
                             case CHFBChannel.ECommWay_t.ECommWay_PROFINET_IO:
                             case CHFBChannel.ECommWay_t.ECommWay_PROFINET_RT:
                             case CHFBChannel.ECommWay_t.ECommWay_EtherNET_IP:
-                                newChannel = new CHFBChannel_RE_CIFX(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_RE_CIFX(this, newChannel.Handle);
                                 break;
 
                             case CHFBChannel.ECommWay_t.ECommWay_CCLINK_IE:
-                                newChannel = new CHFBChannel_CCLINK_CIFX(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_CCLINK_CIFX(this, newChannel.Handle);
                                 break;
 
                             case CHFBChannel.ECommWay_t.ECommWay_DEVICENET:
-                                newChannel = new CHFBChannel_DEVICENET_CIFX(this, (int)newChannel.Handle);
+                                newChannel = new CHFBChannel_DEVICENET_CIFX(this, newChannel.Handle);
                                 break;
                         }
 
@@ -211,11 +211,11 @@ namespace SOLNENIAClassLibrary
                     break;
 
                 case CHFBChannel.ECommWay_t.ECommWay_CCLINK_IE:
-                    newChannel = new CHFBChannel_CCLINK_CIFX(this, (int)objectHandle);
+                    newChannel = new CHFBChannel_CCLINK_CIFX(this, objectHandle);
                     break;
 
                 case CHFBChannel.ECommWay_t.ECommWay_DEVICENET:
-                    newChannel = new CHFBChannel_DEVICENET_CIFX(this, (int)objectHandle);
+                    newChannel = new CHFBChannel_DEVICENET_CIFX(this, objectHandle);
                     break;
 
                 default:
