@@ -127,7 +127,7 @@ namespace LANTAVIA.Background
                     // A nonzero result from Initialize marks the connection as failed, and the COM
                     // HResult is reported. The instance is kept in m_solneniaDrv, so a later call will
                     // not try Initialize again.
-                    if (m_solneniaDrv.Initialize() != 0)
+                    if (m_solneniaDrv.Initialize() != (int)CICSDrvOLEWrapper.Hresult.S_OK)
                     {
                         string s = string.Format("SOLNENIA UA Server Thread: Connect to SOLNENIADrv process failed with hResult {0}!", m_solneniaDrv.Last_COM_HResult);
                         parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, s);
@@ -139,7 +139,7 @@ namespace LANTAVIA.Background
                 // This block runs whenever a driver instance exists and its last COM result is
                 // zero. That includes an instance left from an earlier call, which skips
                 // Initialize entirely, so each call connects a new sink and adds another handler.
-                if (m_solneniaDrv != null && m_solneniaDrv.Last_COM_HResult == 0)
+                if (m_solneniaDrv != null && m_solneniaDrv.Last_COM_HResult == (int)CICSDrvOLEWrapper.Hresult.S_OK)
                 {
                     // Create a sink object which will receive the property change events from the SOLNENIADrv:
                     m_drvPropertyChangeSink = new CHFBDrvPropertyChangedSink();

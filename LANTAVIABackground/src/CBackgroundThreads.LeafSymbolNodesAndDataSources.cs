@@ -177,7 +177,7 @@ namespace LANTAVIA.Background
                         }
                         else if (addressInfoObject.SymbolInfo.MemArea == LANTAVIADrvClassLibrary.CICSDrvDataBlock.EMemArea_t.Outp)
                         {
-                            variableNode.AccessLevel = 1;
+                            variableNode.AccessLevel = UnifiedAutomation.UaBase.AccessLevels.CurrentRead;
                         }
 
                         // The value object mirrors the node's access level. Value is always set
@@ -469,7 +469,7 @@ namespace LANTAVIA.Background
                             TypeInfo = typeInfo,
                             Timestamp = DateTime.UtcNow,
                             Status = UnifiedAutomation.UaBase.StatusCode.Good,
-                            AccessLevel = 1,
+                            AccessLevel = UnifiedAutomation.UaBase.AccessLevels.CurrentRead,
                             Value = value,
                             HasValue = isValid
                         };
@@ -518,7 +518,7 @@ namespace LANTAVIA.Background
                             TypeInfo = typeInfo,
                             Timestamp = DateTime.UtcNow,
                             Status = UnifiedAutomation.UaBase.StatusCode.Good,
-                            AccessLevel = 1,
+                            AccessLevel = UnifiedAutomation.UaBase.AccessLevels.CurrentRead,
                             Value = value,
                             HasValue = isValid
                         };
@@ -558,7 +558,7 @@ namespace LANTAVIA.Background
                     TypeInfo = typeInfo,
                     Timestamp = DateTime.UtcNow,
                     Status = UnifiedAutomation.UaBase.StatusCode.Good,
-                    AccessLevel = 1,
+                    AccessLevel = UnifiedAutomation.UaBase.AccessLevels.CurrentRead,
                     Value = value,
                     HasValue = isValid
                 };

@@ -212,10 +212,10 @@ namespace LANTAVIA.Background {
                                 }
                                 else
                                 {
-                                    // -2147024890 is 0x80070006 (E_HANDLE). Only this failure
+                                    // Only the E_HANDLE failure
                                     // marks the driver's items BadObjectDeleted; any other failed
                                     // read leaves clients with their last value and status.
-                                    if (drvObject.Last_COM_HResult == -2147024890)
+                                    if (drvObject.Last_COM_HResult == (int)LANTAVIADrvClassLibrary.CICSDrvOLEWrapper.Hresult.E_HANDLE)
                                     {
                                         foreach (CHFBDrvPropertyValue monItemEntry in driverEntry.Value)
                                         {

@@ -341,14 +341,14 @@ namespace LANTAVIA.Background
                 SetSymbolChildNodeValue(symbolName, nodeIdString, "DBLoadIndex", propertyName, addressInfoObject,
                                         DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.TiaBlockInitIndex, addNodesToNodeManager);
                 // BitNo (if needed/available)
-                if (addressInfoObject.SymbolInfo.DataType == 4 && addressInfoObject.SymbolInfo.AddressType == EAddressType.Standard)
+                if ((CICSDrv.EDataTypeNum_t)addressInfoObject.SymbolInfo.DataType == CICSDrv.EDataTypeNum_t.sysByteBin1 && addressInfoObject.SymbolInfo.AddressType == EAddressType.Standard)
                 {
                     propertyName = CICSDrvObjectBase.GetPropertyName<UInt32>(() => addressInfoObject.SymbolInfo.BitNo);
                     SetSymbolChildNodeValue(symbolName, nodeIdString, "BitNo", propertyName, addressInfoObject,
                                             DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.BitNo, addNodesToNodeManager);
                 }
                 // Length (if string)
-                if (addressInfoObject.SymbolInfo.DataType == 0)
+                if ((CICSDrv.EDataTypeNum_t)addressInfoObject.SymbolInfo.DataType == CICSDrv.EDataTypeNum_t.sysChar255Asc)
                 {
                     propertyName = CICSDrvObjectBase.GetPropertyName<UInt32>(() => addressInfoObject.SymbolInfo.StringLen);
                     SetSymbolChildNodeValue(symbolName, nodeIdString, "Length", propertyName, addressInfoObject,

@@ -239,9 +239,9 @@ namespace LANTAVIA.Background
                 // nodes are built.
                 AddServerMethodes();
 
-                if (AddServerNodes("SOLNENIA-Server", "SOLNENIA-Server", true))
+                if (AddServerNodes("SOLNENIA-Server", CServerConstants.ROOT_NODE_IDENTIFIER, true))
                 {
-                    if (AddChannelNodes("SOLNENIA-Server", true))
+                    if (AddChannelNodes(CServerConstants.ROOT_NODE_IDENTIFIER, true))
                     {
                         var s3 = "SOLNENIA UA Server Thread: Reload completed";
                         parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, s3);
@@ -495,8 +495,7 @@ namespace LANTAVIA.Background
                 var allPropertyNodeIDStringList = new List<InstanceNode>();
                 foreach (var drvObject in channelDict.Values)
                 {
-                    var nodeIdstring4Object = string.Format("{0}.{1}.{2}", "SOLNENIA-Server", "Channels", drvObject.Name);
-                    var nodeIdToDelete = new NodeId(nodeIdstring4Object, m_server.InstanceNamespaceIndex);
+                    var nodeIdToDelete = new NodeId(string.Format("{0}.{1}.{2}", CServerConstants.ROOT_NODE_IDENTIFIER, "Channels", drvObject.Name), m_server.InstanceNamespaceIndex);
 
                     var node = m_server.NodeManager.FindInMemoryNode(nodeIdToDelete);
                     // The node is collected before deletion so the model-change event below can
@@ -512,14 +511,14 @@ namespace LANTAVIA.Background
                 this.m_DrvObjectDict = (from X in this.m_DrvObjectDict where X.Key == "SOLNENIA-Server" select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
                 // Drops cached variables under channel ids so stale variables are not matched
                 // after the reload.
-                this.m_DrvVariablesDict = (from X in this.m_DrvVariablesDict where !X.Key.StartsWith("SOLNENIA-Server.Channels") select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
+                this.m_DrvVariablesDict = (from X in this.m_DrvVariablesDict where !X.Key.StartsWith(CServerConstants.ROOT_NODE_IDENTIFIER + ".Channels") select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
 
                 // Clients are notified once for all deleted channel nodes rather than once per
                 // node.
                 m_server.NodeManager.SendAddressSpaceChangedEvent(allPropertyNodeIDStringList, ModelChangeStructureVerbMask.NodeDeleted);
 
                 // The channels are added again as the driver has them now.
-                retVal = this.AddChannelNodes("SOLNENIA-Server", true);
+                retVal = this.AddChannelNodes(CServerConstants.ROOT_NODE_IDENTIFIER, true);
             }
             catch (Exception ex)
             {

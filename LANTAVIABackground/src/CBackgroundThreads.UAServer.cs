@@ -45,7 +45,7 @@ namespace LANTAVIA.Background
                 foreach (var nameChannelNode in channelDict.Values)
                 {
                     //Delete the nodes from the OPC UA Address Space in memory
-                    NodeId nodeId = new NodeId($"{"SOLNENIA-Server"}.{"Channels"}.{nameChannelNode.Name}", m_server.InstanceNamespaceIndex);
+                    NodeId nodeId = new NodeId($"{CServerConstants.ROOT_NODE_IDENTIFIER}.Channels.{nameChannelNode.Name}", m_server.InstanceNamespaceIndex);
                     // The in-memory node is looked up before DeleteNode runs, because after
                     // deletion it can no longer be found. The list holds this channel's node alone,
                     // and its event is sent only when the delete succeeds.
@@ -65,7 +65,7 @@ namespace LANTAVIA.Background
                         // Variable keys are removed by the prefix "SOLNENIA-Server.Channels", which
                         // matches the NodeId string built for each channel above. If that naming
                         // scheme changes, these entries will no longer be removed.
-                        m_DrvVariablesDict = m_DrvVariablesDict.Where(X => !X.Key.StartsWith("SOLNENIA-Server.Channels")).ToDictionary(X => X.Key, X => X.Value);
+                        m_DrvVariablesDict = m_DrvVariablesDict.Where(X => !X.Key.StartsWith(CServerConstants.ROOT_NODE_IDENTIFIER + ".Channels")).ToDictionary(X => X.Key, X => X.Value);
 
                         m_server.NodeManager.SendAddressSpaceChangedEvent(instanceNodeList, ModelChangeStructureVerbMask.NodeDeleted);
                     }
@@ -522,7 +522,7 @@ namespace LANTAVIA.Background
 
                 // The caller's string is set before the node is created, so it holds "SOLNENIA-Server"
                 // even when creation fails.
-                nodeIdStringServer = "SOLNENIA-Server";
+                nodeIdStringServer = CServerConstants.ROOT_NODE_IDENTIFIER;
                 m_opcServerNodeID = new NodeId(nodeIdStringServer, m_server.InstanceNamespaceIndex);
                 // The server object uses type 1002 from the server's type namespace.
                 NodeId serverTypeNodeId = new NodeId(1002u, m_server.TypeNamespaceIndex);
