@@ -301,8 +301,8 @@ namespace LANTAVIA.Background {
                                             // The handle target is the address info registered for
                                             // the item; a released or reused handle gives a null
                                             // or wrong type, which the "as" cast turns into null.
-                                            GCHandle pinnedItems = GCHandle.FromIntPtr(handlePtrCookie);
-                                            CHFBDrvProcessDataAddressInfo addrInfo = pinnedItems.Target as CHFBDrvProcessDataAddressInfo;
+                                            GCHandle gcHandle = GCHandle.FromIntPtr(handlePtrCookie);
+                                            CHFBDrvProcessDataAddressInfo addrInfo = gcHandle.Target as CHFBDrvProcessDataAddressInfo;
 
                                             if (addrInfo != null)
                                             {

@@ -61,10 +61,10 @@ namespace LANTAVIA.Background
 
                     // The property name comes from the lambda expression, so renaming DBNo on the
                     // symbol info keeps this string in step with the member.
-                    var p0 = GetPropertyName<uint>(() => addressInfoObject.SymbolInfo.DBNo);
+                    var propertyName = GetPropertyName<uint>(() => addressInfoObject.SymbolInfo.DBNo);
                     // The value is set only inside the addNodesToNodeManager branch, unlike
                     // SetSymbolArraySizeNode, which sets it in either case.
-                    SetSymbolChildNodeValue(symbolName, dbNoNodeIDString, "DBNo", p0, addressInfoObject, DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.DBNo, addNodesToNodeManager);
+                    SetSymbolChildNodeValue(symbolName, dbNoNodeIDString, "DBNo", propertyName, addressInfoObject, DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.DBNo, addNodesToNodeManager);
                 }
 
             }
@@ -126,8 +126,8 @@ namespace LANTAVIA.Background
                 }
                 // This runs whether or not nodes are added, so the value is refreshed even when
                 // the node tree is left as it is.
-                var p0 = GetPropertyName<uint>(() => addressInfoObject.SymbolInfo.ArraySize);
-                SetSymbolChildNodeValue(symbolName, dbArraySizeNodeIDString, "ArraySize", p0, addressInfoObject, DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.ArraySize, addNodesToNodeManager);
+                var propertyName = GetPropertyName<uint>(() => addressInfoObject.SymbolInfo.ArraySize);
+                SetSymbolChildNodeValue(symbolName, dbArraySizeNodeIDString, "ArraySize", propertyName, addressInfoObject, DataTypeIds.UInt32, CHFBDrvPropertyValue.EPropertyType.driverObjectProp, symbolInfo.ArraySize, addNodesToNodeManager);
             }
             catch (Exception ex)
             {
@@ -214,7 +214,7 @@ namespace LANTAVIA.Background
 
                 // Numeric id 1002 in the type namespace is the type definition for the root server
                 // object created below.
-                var typeDefinitionIdHwdiag = new NodeId(1002u, m_server.TypeNamespaceIndex);
+                var serverTypeNodeId = new NodeId(1002u, m_server.TypeNamespaceIndex);
                 // Deleting the root with its references removes the whole tree under it in one
                 // call.
                 m_server.NodeManager.DeleteNode(m_server.DefaultRequestContext, this.m_opcServerNodeID, true);
@@ -228,7 +228,7 @@ namespace LANTAVIA.Background
                 SOLNENIADrvObject1Settings.ReferenceTypeId = ReferenceTypeIds.Organizes;
                 SOLNENIADrvObject1Settings.RequestedNodeId = m_opcServerNodeID;
                 SOLNENIADrvObject1Settings.BrowseName = new QualifiedName("SOLNENIA-Server", m_server.InstanceNamespaceIndex);
-                SOLNENIADrvObject1Settings.TypeDefinitionId = typeDefinitionIdHwdiag;
+                SOLNENIADrvObject1Settings.TypeDefinitionId = serverTypeNodeId;
                 // NotifierParent links the new root to the standard Server object so events can
                 // reach subscribers through it.
                 SOLNENIADrvObject1Settings.NotifierParent = ObjectIds.Server;
@@ -291,7 +291,7 @@ namespace LANTAVIA.Background
                 string driverObjectCollName = "";
 
                 CICSDrvObjectBase drvObject = null;
-                NodeId nodeIdToDelete;
+                NodeId parentNodeId;
 
                 // Each pass takes the current id off the list, also when it names no driver
                 // object, so the list shrinks on every pass.
@@ -324,8 +324,8 @@ namespace LANTAVIA.Background
                             this.m_DrvObjectDict.TryGetValue(driverObjectName, out drvObject);
                             if (drvObject != null)
                             {
-                                nodeIdToDelete = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
-                                this.AddSingleFlatPhysicalSymbolNode(driverObjectCollName, nodeIdToDelete, (uint)drvObject.Handle, symbolName, true);
+                                parentNodeId = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
+                                this.AddSingleFlatPhysicalSymbolNode(driverObjectCollName, parentNodeId, (uint)drvObject.Handle, symbolName, true);
                             }
                             // Filtering by the bare symbol name also removes other pending ids
                             // that contain that text as a substring.
@@ -343,8 +343,8 @@ namespace LANTAVIA.Background
                             this.m_DrvObjectDict.TryGetValue(driverObjectName, out drvObject);
                             if (drvObject != null)
                             {
-                                nodeIdToDelete = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
-                                this.AddNodesOfSingleDataBlock(nodeIdToDelete, (CICSDrvDataBlock)drvObject, true);
+                                parentNodeId = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
+                                this.AddNodesOfSingleDataBlock(parentNodeId, (CICSDrvDataBlock)drvObject, true);
                             }
 
                         }
@@ -360,8 +360,8 @@ namespace LANTAVIA.Background
                             this.m_DrvObjectDict.TryGetValue(driverObjectName, out drvObject);
                             if (drvObject != null)
                             {
-                                nodeIdToDelete = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
-                                this.AddNodesOfSingleDevice(nodeIdToDelete, (CICSDrvDevice)drvObject, true);
+                                parentNodeId = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
+                                this.AddNodesOfSingleDevice(parentNodeId, (CICSDrvDevice)drvObject, true);
                             }
                         }
                     }
@@ -376,8 +376,8 @@ namespace LANTAVIA.Background
                             this.m_DrvObjectDict.TryGetValue(driverObjectName, out drvObject);
                             if (drvObject != null)
                             {
-                                nodeIdToDelete = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
-                                this.AddNodesOfSingleChannel(nodeIdToDelete, (CICSDrvChannel)drvObject, true);
+                                parentNodeId = new NodeId(string.Join(".", idCompArr), m_server.InstanceNamespaceIndex);
+                                this.AddNodesOfSingleChannel(parentNodeId, (CICSDrvChannel)drvObject, true);
                             }
                         }
                     }
@@ -492,7 +492,7 @@ namespace LANTAVIA.Background
                 // is being enumerated.
                 var channelDict = (from X in this.m_DrvObjectDict where X.Value is CICSDrvChannel select new { X.Key, X.Value }).ToDictionary(X => X.Key, X => X.Value);
 
-                var allPropertyNodeIDStringList = new List<InstanceNode>();
+                var deletedChannelNodes = new List<InstanceNode>();
                 foreach (var drvObject in channelDict.Values)
                 {
                     var nodeIdToDelete = new NodeId(string.Format("{0}.{1}.{2}", CServerConstants.ROOT_NODE_IDENTIFIER, "Channels", drvObject.Name), m_server.InstanceNamespaceIndex);
@@ -500,7 +500,7 @@ namespace LANTAVIA.Background
                     var node = m_server.NodeManager.FindInMemoryNode(nodeIdToDelete);
                     // The node is collected before deletion so the model-change event below can
                     // still reference it; a missing node adds null.
-                    allPropertyNodeIDStringList.Add(node as InstanceNode);
+                    deletedChannelNodes.Add(node as InstanceNode);
 
                     m_server.NodeManager.DeleteNode(m_server.DefaultRequestContext, nodeIdToDelete, true);
 
@@ -515,7 +515,7 @@ namespace LANTAVIA.Background
 
                 // Clients are notified once for all deleted channel nodes rather than once per
                 // node.
-                m_server.NodeManager.SendAddressSpaceChangedEvent(allPropertyNodeIDStringList, ModelChangeStructureVerbMask.NodeDeleted);
+                m_server.NodeManager.SendAddressSpaceChangedEvent(deletedChannelNodes, ModelChangeStructureVerbMask.NodeDeleted);
 
                 // The channels are added again as the driver has them now.
                 retVal = this.AddChannelNodes(CServerConstants.ROOT_NODE_IDENTIFIER, true);

@@ -357,13 +357,13 @@ namespace LANTAVIA.Background
 
             try
             {
-                InstanceNode dataBlockNode = m_server.NodeManager.FindInMemoryNode(symbolNodeId) as InstanceNode;
+                InstanceNode symbolNode = m_server.NodeManager.FindInMemoryNode(symbolNodeId) as InstanceNode;
 
-                if (dataBlockNode != null)
+                if (symbolNode != null)
                 {
                     // The browse name is the key for the driver lookup, so it must equal the
                     // driver's symbol name exactly. The comparison is case-sensitive.
-                    string symbolName = dataBlockNode.BrowseName.Name;
+                    string symbolName = symbolNode.BrowseName.Name;
 
                     List<uint> handlesList = new List<uint>();
                     List<string> symbolsList = new List<string>();
@@ -380,7 +380,7 @@ namespace LANTAVIA.Background
                         // only the first entry is used.
                         if ((handleIndex = symbolsList.IndexOf(symbolName)) >= 0)
                         {
-                            UpdateSingleSymbolNode(driverObjectName, entryParentNodeId, dataBlockNode, handlesList[handleIndex], symbolName);
+                            UpdateSingleSymbolNode(driverObjectName, entryParentNodeId, symbolNode, handlesList[handleIndex], symbolName);
                         }
                         else
                         {
@@ -593,7 +593,7 @@ namespace LANTAVIA.Background
                             {
                                 // Get symbol name from symbol name list with current loop index and save it in a list too.
                                 symbolName = brancheSymbolsList[i++];
-                                bool leafAlreadyAdded = true;
+                                bool branchAdded = true;
 
                                 // Handles already returned as leaves are skipped, so a symbol is
                                 // never created both as a leaf and as a branch. Its name is also
@@ -616,7 +616,7 @@ namespace LANTAVIA.Background
                                     }
                                     else
                                     {
-                                        leafAlreadyAdded = AddSingleHierachicalBranchSymbolNode(driverObjectName, branchSymbolNodeId, symbolHandle, symbolName);
+                                        branchAdded = AddSingleHierachicalBranchSymbolNode(driverObjectName, branchSymbolNodeId, symbolHandle, symbolName);
                                     }
                                 }
                             }

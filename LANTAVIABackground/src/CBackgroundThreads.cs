@@ -210,7 +210,7 @@ namespace LANTAVIA.Background {
       EServerThreadStates serverThreadState = EServerThreadStates.CheckMessageQueue;
 
       // some states need to store dynamic content or return values between two cycles.
-      String dynConfig = "";
+      String nodeIdStringServer = "";
       CThreadMessage currentMessage = null;
       DateTime dtCurr = DateTime.Now;
       DateTime dtSessionlastContactTime = DateTime.Now;
@@ -400,7 +400,7 @@ namespace LANTAVIA.Background {
                 break;
 
               case EServerThreadStates.AddServerNodeAndStartLogViewerStuff:
-                if (this.AddServerNodeAndStartLogViewerStuff(ref dynConfig)) {
+                if (this.AddServerNodeAndStartLogViewerStuff(ref nodeIdStringServer)) {
                   serverThreadState = EServerThreadStates.AddServerMethodes;
                 } else {
                   this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: Failed to initialize Log Viewer Variable!");
@@ -450,7 +450,7 @@ namespace LANTAVIA.Background {
                 // The list is cleared first so that a restart through this state does not keep
                 // node IDs from the previous build.
                 this.m_ServerNodeList.Clear();
-                if (this.AddServerNodes("SOLNENIA-Server", dynConfig, addNodesToNodeManager: true)) {
+                if (this.AddServerNodes("SOLNENIA-Server", nodeIdStringServer, addNodesToNodeManager: true)) {
 
                   serverThreadState = EServerThreadStates.NodeAddChannels;
                 } else {
@@ -462,7 +462,7 @@ namespace LANTAVIA.Background {
 
 
               case EServerThreadStates.NodeAddChannels:
-                if (this.AddChannelNodes(dynConfig, addNodesToNodeManager: true)) {
+                if (this.AddChannelNodes(nodeIdStringServer, addNodesToNodeManager: true)) {
                   serverThreadState = EServerThreadStates.CheckMessageQueue;
                 } else {
                   this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, "SOLNENIA UA Server Thread: Failed to add the channels to UA node manager!");
@@ -472,7 +472,7 @@ namespace LANTAVIA.Background {
                 break;
 
               case EServerThreadStates.ReloadConfigFromBGS:
-                if (ReloadConfigFromBGS(dynConfig)) {
+                if (ReloadConfigFromBGS(nodeIdStringServer)) {
                   // currentMessage is the serverReload request that led into this state. It stays
                   // in the local variable across cycles, so the reply can be sent after the reload
                   // has finished.
