@@ -177,9 +177,9 @@ namespace LANTAVIA.Background
 
                     // When no hardware option matches hwOption, the node is created without a
                     // default value.
-                    var tmp1 = m_hwoList.Find(X => X.HwoId == hwOption);
-                    if (tmp1 != null)
-                        m_server.NodeManager.SetVariableDefaultValue(stringOptionNodeId, new Variant(tmp1.HwoName));
+                    var hwoEntry = m_hwoList.Find(X => X.HwoId == hwOption);
+                    if (hwoEntry != null)
+                        m_server.NodeManager.SetVariableDefaultValue(stringOptionNodeId, new Variant(hwoEntry.HwoName));
                 }
 
             }
@@ -243,23 +243,23 @@ namespace LANTAVIA.Background
                 {
                     if (AddChannelNodes(CServerConstants.ROOT_NODE_IDENTIFIER, true))
                     {
-                        var s3 = "SOLNENIA UA Server Thread: Reload completed";
-                        parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, s3);
-                        logger.LogInformation(s3);
+                        var message = "SOLNENIA UA Server Thread: Reload completed";
+                        parent.Write2LogViewer(ELOG_ENTRY_TYPES.information, message);
+                        logger.LogInformation(message);
                     }
                     else
                     {
-                        var tmp1 = "SOLNENIA UA Server Thread: Reload: Failed to add channel nodes!";
-                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tmp1);
-                        this.logger.LogError(tmp1);
+                        var message = "SOLNENIA UA Server Thread: Reload: Failed to add channel nodes!";
+                        this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, message);
+                        this.logger.LogError(message);
                         success = false;
                     }
                 }
                 else
                 {
-                    var tmp0 = "SOLNENIA UA Server Thread: Reload: Failed to add server nodes!";
-                    this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, tmp0);
-                    this.logger.LogError(tmp0);
+                    var message = "SOLNENIA UA Server Thread: Reload: Failed to add server nodes!";
+                    this.parent.Write2LogViewer(ELOG_ENTRY_TYPES.error, message);
+                    this.logger.LogError(message);
                     success = false;
                 }
             }
